@@ -1,0 +1,52 @@
+/*
+ * The start: controllers, JWT bearer sign-in with the key from appsettings, the RequireAdmin and
+ * RequireEditor policies, and every service and repository class registered under the
+ * Application.* interfaces it implements.
+ */
+using System.Text;
+using Api.Filters;
+using API.Authorization;
+using API.Extensions;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.IdentityModel.Tokens;
+using Persistence.Repository;
+
+var builder = WebApplication.CreateBuilder(args);
+
+builder.Services.AddControllers(o => o.Filters.Add<EndUserGateFilter>());
+builder.Services.AddSingleton<PgConnectionFactory>();
+
+foreach (var type in typeof(Program).Assembly.GetTypes()
+             .Where(t => t.IsClass && !t.IsAbstract && !t.IsNested
+                         && t.Namespace is "Service.Services" or "Persistence.Repository"))
+    foreach (var contract in type.GetInterfaces().Where(i => i.Namespace?.StartsWith("Application.") == true))
+        builder.Services.AddScoped(contract, type);
+
+var jwt = builder.Configuration.GetSection("Jwt");
+builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
+    .AddJwtBearer(o =>
+    {
+        o.MapInboundClaims = false;
+        o.TokenValidationParameters = new TokenValidationParameters
+        {
+            ValidIssuer = jwt["Issuer"],
+            ValidAudience = jwt["Audience"],
+            IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwt["Key"]!)),
+            NameClaimType = "name",
+        };
+    });
+builder.Services.AddAuthorization(o =>
+{
+    o.AddPolicy("RequireAdmin", p => p.RequireAssertion(c => c.User.GetRoleId() == Roles.Admin));
+    o.AddPolicy("RequireEditor", p => p.RequireAssertion(c => c.User.GetRoleId() is Roles.Admin or Roles.Editor));
+});
+
+var app = builder.Build();
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapControllers();
+app.Run();
+
+public partial class Program
+{
+}

@@ -1,0 +1,22 @@
+using API.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+
+namespace Api.Filters;
+
+/// <summary>Marks an action that end users may call.</summary>
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
+public sealed class EndUserAllowedAttribute : Attribute
+{
+}
+
+/// <summary>Global filter: an end user calling an action without [EndUserAllowed] gets 403.</summary>
+public sealed class EndUserGateFilter : IAuthorizationFilter
+{
+    public void OnAuthorization(AuthorizationFilterContext context)
+    {
+        if (EndUserScope.Applies(context.HttpContext.User)
+            && !context.ActionDescriptor.EndpointMetadata.OfType<EndUserAllowedAttribute>().Any())
+            context.Result = new ForbidResult();
+    }
+}

@@ -1,0 +1,12 @@
+namespace Application.Contacts;
+
+/// <summary>A service answer: the value on success, or the errors to show the user.</summary>
+public sealed class ServiceResult<T>
+{
+    public bool Ok { get; private init; }
+    public T? Value { get; private init; }
+    public IReadOnlyList<string> Errors { get; private init; } = Array.Empty<string>();
+
+    public static ServiceResult<T> Success(T value) => new() { Ok = true, Value = value };
+    public static ServiceResult<T> Fail(params string[] errors) => new() { Errors = errors };
+}

@@ -1,0 +1,6 @@
+namespace Application.ServiceInterfaces;
+
+/// <summary>The report service that ReportController receives; the controller calls no member yet.</summary>
+public interface IReportService
+{
+}

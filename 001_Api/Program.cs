@@ -32,7 +32,7 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
             ValidIssuer = jwt["Issuer"],
             ValidAudience = jwt["Audience"],
             IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwt["Key"]!)),
-            NameClaimType = "name",
+            NameClaimType = ClaimsPrincipalExtensions.NameClaim,
         };
     });
 builder.Services.AddAuthorization(o =>

@@ -13,7 +13,7 @@ public static class GlobalSecretProtector
 {
     private const string Prefix = "enc:";
 
-    private static byte[] Key => SHA256.HashData(Encoding.UTF8.GetBytes(
+    private static readonly byte[] Key = SHA256.HashData(Encoding.UTF8.GetBytes(
         Environment.GetEnvironmentVariable("GLOBAL_SECRET_KEY") ?? "local-development-global-secret"));
 
     private static bool IsSecret(string name) =>

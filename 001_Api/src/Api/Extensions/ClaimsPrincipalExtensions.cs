@@ -8,11 +8,12 @@ namespace API.Extensions;
 
 public static class ClaimsPrincipalExtensions
 {
+    public const string NameClaim = "name";
     public const string UserIdClaim = "userId";
     public const string RoleIdClaim = "roleId";
 
     public static string GetAuthUser(this ClaimsPrincipal user) =>
-        user.FindFirst("name")?.Value ?? "";
+        user.FindFirst(NameClaim)?.Value ?? "";
 
     public static string GetAuthUserId(this ClaimsPrincipal user) =>
         user.FindFirst(UserIdClaim)?.Value ?? "";

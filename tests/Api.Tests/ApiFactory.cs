@@ -34,7 +34,8 @@ public sealed class ApiFactory : WebApplicationFactory<Program>
     protected override void ConfigureWebHost(IWebHostBuilder builder) =>
         builder.UseSetting("ConnectionStrings:Default", ConnectionString);
 
-    public T Service<T>() where T : notnull => Services.CreateScope().ServiceProvider.GetRequiredService<T>();
+    /// <summary>A scope over the services as Program.cs registers them; dispose it.</summary>
+    public IServiceScope Scope() => Services.CreateScope();
 
     public NpgsqlConnection Db() => new(ConnectionString);
 

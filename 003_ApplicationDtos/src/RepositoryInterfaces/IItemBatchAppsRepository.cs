@@ -1,0 +1,14 @@
+using Application.Dtos;
+
+namespace Application.RepositoryInterfaces;
+
+/// <summary>Storage of item batches that assign applications: prepare, candidates, execute, collection classes, collections and app details.</summary>
+public interface IItemBatchAppsRepository
+{
+    Task<ItemBatchAppsPrepareResponse> PrepareAsync(ItemBatchAppsPrepareRequest req, string authUser, CancellationToken ct = default);
+    Task<List<ItemBatchAppCandidateDto>> GetCandidateAppsAsync(string assetId, CancellationToken ct = default);
+    Task ExecuteAsync(ItemBatchAppsExecuteRequest req, string authUser, CancellationToken ct = default);
+    Task<List<ItemBatchAppsCollectionClassDto>> GetCollectionClassesAsync(string itemType, CancellationToken ct = default);
+    Task<List<ItemBatchAppsCollectionDto>> GetCollectionsAsync(string itemType, int classId, string authUser, CancellationToken ct = default);
+    Task<ItemBatchAppDetailsDto> GetAppDetailsAsync(string applicationId, CancellationToken ct = default);
+}

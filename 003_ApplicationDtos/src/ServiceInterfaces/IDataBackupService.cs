@@ -1,0 +1,13 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Application.Dtos;
+
+namespace Application.ServiceInterfaces;
+
+/// <summary>Writes, reports and restores data backups, as DataBackupController calls it.</summary>
+public interface IDataBackupService
+{
+    Task<DataBackupStatusDto> GetStatusAsync(CancellationToken ct);
+    Task<DataBackupResultDto> BackupAsync(string userName, CancellationToken ct);
+    Task<DataBackupResultDto> RestoreAsync(DataBackupSource source, string userName, CancellationToken ct);
+}

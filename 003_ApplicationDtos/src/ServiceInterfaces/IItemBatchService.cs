@@ -1,0 +1,11 @@
+using Application.Dtos;
+
+namespace Application.ServiceInterfaces;
+
+/// <summary>Item batches: the schema of a table, then prepare and execute of a batch over its items.</summary>
+public interface IItemBatchService
+{
+    Task<ItemBatchSchemaDto> GetSchemaAsync(string tableRef, bool devMode, CancellationToken ct = default);
+    Task<ItemBatchPrepareResponse> PrepareAsync(ItemBatchPrepareRequest req, string authUser, CancellationToken ct = default);
+    Task<ItemBatchExecuteResponse> ExecuteAsync(ItemBatchExecuteRequest req, string authUser, bool devMode, CancellationToken ct = default);
+}

@@ -1,0 +1,56 @@
+namespace Application.Dtos;
+
+/// <summary>One step of a setup wizard as the wizard endpoints return it.</summary>
+public sealed class WizardStepDto
+{
+}
+
+/// <summary>The body of POST /wizard/advance.</summary>
+public sealed class WizardAdvanceRequest
+{
+    public string WizardName { get; set; } = "";
+}
+
+/// <summary>Global properties as name/value pairs.</summary>
+public sealed class GlobalPropertiesResponse
+{
+}
+
+/// <summary>The body of POST /wizard/global-properties.</summary>
+public sealed class GlobalPropertiesSaveRequest
+{
+}
+
+/// <summary>The body of POST /wizard/global-properties-by-name.</summary>
+public sealed class GlobalPropertiesByNameSaveRequest
+{
+}
+
+/// <summary>A test script template as GET /test-script-template/{id} returns it.</summary>
+public sealed class TestScriptTemplateDto
+{
+}
+
+/// <summary>The body of POST /test-script-template.</summary>
+public sealed class TestScriptTemplateSaveRequest
+{
+}
+
+/// <summary>The new id that duplicate, publish and revert answer with.</summary>
+public sealed class TestScriptWorkflowResponse
+{
+    public int NewId { get; set; }
+}
+
+/// <summary>The body of POST /test-script-template/attachment.</summary>
+public sealed class TestScriptAttachmentUploadRequest
+{
+    public string? Table { get; set; }
+    public int? ItemId { get; set; }
+}
+
+/// <summary>The stored attachment's id.</summary>
+public sealed class TestScriptAttachmentUploadResponse
+{
+    public int Id { get; set; }
+}

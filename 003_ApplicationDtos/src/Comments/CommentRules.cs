@@ -1,0 +1,19 @@
+namespace Application.Comments;
+
+/// <summary>
+/// Who may read and start comment threads, by table and role id (1 admin, 2 editor, 3 viewer,
+/// 4 end user). Threads live on the tables listed here; end users read none.
+/// </summary>
+public static class CommentRules
+{
+    public static readonly IReadOnlyList<string> Tables = new[] { "Application", "AppGroup", "Asset", "User", "A_Collection" };
+
+    public static bool CanRead(string? table, int roleId)
+        => IsCommentTable(table) && roleId is >= 1 and <= 3;
+
+    public static bool CanAdd(string? table, int roleId)
+        => IsCommentTable(table) && roleId is 1 or 2;
+
+    private static bool IsCommentTable(string? table)
+        => Tables.Contains(table ?? "", StringComparer.OrdinalIgnoreCase);
+}

@@ -1,0 +1,168 @@
+namespace Application.Dtos;
+
+public sealed class DashboardItemDataRequest
+{
+    public int DashboardItemId { get; set; }
+    public Dictionary<string, string> Markers { get; set; } = new();
+}
+
+/// <summary>One dashboard item's rows; money values are converted to the display currency.</summary>
+public sealed class DashboardItemDataResponse
+{
+    public List<Dictionary<string, object?>> Rows { get; set; } = new();
+    public List<string> MoneyColumns { get; set; } = new();
+    public string Currency { get; set; } = "";
+}
+
+public sealed class DashboardBitRequest
+{
+    public string Field { get; set; } = "";
+    public bool State { get; set; }
+}
+
+public sealed class DashboardRolesRequest
+{
+    public string Roles { get; set; } = "";
+}
+
+public sealed class DashboardSnapshotCreateRequest
+{
+    public string DashRef { get; set; } = "";
+    public string? Name { get; set; }
+    public string? Data { get; set; }
+}
+
+public sealed class DashboardSnapshotCreateResponse
+{
+    public int Id { get; set; }
+}
+
+public sealed class DashboardSnapshotDto
+{
+    public int Id { get; set; }
+    public string DashRef { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Data { get; set; } = "";
+    public string CreatedBy { get; set; } = "";
+    public DateTime CreatedAt { get; set; }
+}
+
+public sealed class DashboardRecipientDto
+{
+    public string UserId { get; set; } = "";
+    public string UserName { get; set; } = "";
+    public string Email { get; set; } = "";
+}
+
+public sealed class DashboardRecipientAddRequest
+{
+    public string UserId { get; set; } = "";
+}
+
+/// <summary>A report the task monitor holds for a user.</summary>
+public sealed class TaskReportDto
+{
+    public int Id { get; set; }
+}
+
+public sealed class TargetOsChoiceDto
+{
+    public int Id { get; set; }
+    public int? Build { get; set; }
+    public string Os { get; set; } = "";
+    public string Version { get; set; } = "";
+    public bool? InSupport { get; set; }
+    public DateTime? ReleaseDate { get; set; }
+    public DateTime? EndOfSupport { get; set; }
+    public bool Future { get; set; }
+    public bool NewDevicesOnly { get; set; }
+}
+
+public sealed class TargetOsSettingsDto
+{
+    public int? TargetOsId { get; set; }
+    public bool Chosen { get; set; }
+    public int? DefaultOsId { get; set; }
+    public int ClassId { get; set; }
+    public int ReadinessClassId { get; set; }
+    public int NewOs { get; set; }
+    public int OldOs { get; set; }
+    public int NeedsHardware { get; set; }
+    public int AppsNotReady { get; set; }
+    public int OutOfScope { get; set; }
+    public int ModelsClassId { get; set; }
+    public int ModelStatusClassId { get; set; }
+    public int ObsoleteModels { get; set; }
+    public int ObsoleteDevices { get; set; }
+    public int? NotSorted { get; set; }
+    public List<TargetOsChoiceDto> Choices { get; set; } = new();
+}
+
+public sealed class SettingsDashboardDto
+{
+    public int Id { get; set; }
+    public string Title { get; set; } = "";
+    public string Reference { get; set; } = "";
+    public string Type { get; set; } = "";
+}
+
+public sealed class DashboardDuplicateRequest
+{
+    public string? Title { get; set; }
+    public string? Reference { get; set; }
+    public int? MenuParentId { get; set; }
+}
+
+public sealed class DashboardDuplicateResultDto
+{
+    public int Id { get; set; }
+    public string Reference { get; set; } = "";
+    public int? MenuId { get; set; }
+}
+
+public sealed class DashboardRenameResultDto
+{
+    public int Id { get; set; }
+    public string Title { get; set; } = "";
+    public int? ProjectId { get; set; }
+    public string? ProjectTag { get; set; }
+}
+
+public sealed class ClassCreateRequest
+{
+    public string? Name { get; set; }
+    public string? Type { get; set; }
+    public string? Description { get; set; }
+}
+
+public sealed class ClassCreateResultDto
+{
+    public int ClassId { get; set; }
+    public string ClassRef { get; set; } = "";
+}
+
+public sealed class BrivelinItemDataRequest
+{
+    public int DashboardId { get; set; }
+    public string ItemUuid { get; set; } = "";
+    public Dictionary<string, string> Markers { get; set; } = new();
+    public bool Draft { get; set; }
+}
+
+public sealed class BrivelinDashboardDto { }
+public sealed class BrivelinItemDataResponse { }
+public sealed class BrivelinEditorSchemaDto { }
+public sealed class BrivelinSaveRequest { }
+public sealed class BrivelinSaveResult { }
+public sealed class BrivelinPreviewDataRequest { }
+public sealed class BrivelinClassOption { }
+public sealed class BrivelinCollectionOption { }
+public sealed class BrivelinCollectionRef { }
+public sealed class BrivelinDraftSaveRequest { }
+public sealed class BrivelinDraftSaveResult { }
+public sealed class BrivelinDraftReview { }
+public sealed class BrivelinPublishRequest { }
+public sealed class BrivelinPublishResult { }
+public sealed class BrivelinVersionDto { }
+public sealed class BrivelinObjectDto { }
+public sealed class BrivelinObjectSaveRequest { }

@@ -1,0 +1,12 @@
+using Application.Dtos;
+
+namespace Application.RepositoryInterfaces;
+
+public interface IContactRepository
+{
+    Task<string?> GetItemNameAsync(string itemType, string itemId, CancellationToken ct = default);
+    Task<ContactUserDto?> GetUserAsync(string userId, CancellationToken ct = default);
+    Task AddAsync(string itemType, string itemId, string contactType, string userId, bool replace, CancellationToken ct = default);
+    Task<ContactDto?> DeleteAsync(int contactId, string itemType, string itemId, CancellationToken ct = default);
+    Task<List<ContactDto>> ListAsync(string itemType, string itemId, CancellationToken ct = default);
+}

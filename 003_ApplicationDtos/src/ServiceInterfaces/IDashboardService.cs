@@ -1,0 +1,21 @@
+using Application.Dtos;
+
+namespace Application.ServiceInterfaces;
+
+public interface IDashboardService
+{
+    Task<object?> GetDashboardAsync(string? reference, int? id, string authUser, string context, CancellationToken ct = default);
+    Task<DashboardItemDataResponse> GetItemDataAsync(int dashboardItemId, Dictionary<string, string> markers, string authUser, int roleId, string pin, CancellationToken ct = default);
+    Task UpdateBitAsync(int id, string field, bool state, CancellationToken ct = default);
+    Task UpdateRolesAsync(int id, string roles, CancellationToken ct = default);
+    Task<int> CreateSnapshotAsync(string dashRef, string name, string data, string authUserId, CancellationToken ct = default);
+    Task<DashboardSnapshotDto?> GetSnapshotAsync(int id, CancellationToken ct = default);
+    Task<List<DashboardRecipientDto>> GetRecipientsAsync(string dashRef, CancellationToken ct = default);
+    Task AddRecipientAsync(string dashRef, string userId, CancellationToken ct = default);
+    Task RemoveRecipientAsync(string dashRef, string userId, CancellationToken ct = default);
+}
+
+public interface ITaskMonitorService
+{
+    Task<List<TaskReportDto>> GetReportsAsync(string userId, CancellationToken ct = default);
+}

@@ -1,0 +1,12 @@
+using Application.RepositoryInterfaces;
+using Application.ServiceInterfaces;
+using Microsoft.Extensions.Logging;
+
+namespace Service.Services;
+
+public sealed partial class AzureAssessmentsSync
+{
+    private readonly IM365GraphClient _graph;
+    private readonly IM365StagingRepository _repo;
+    private readonly ILogger<AzureAssessmentsSync> _log;
+}

@@ -12,6 +12,9 @@ using Microsoft.IdentityModel.Tokens;
 using Persistence.Repository;
 
 var builder = WebApplication.CreateBuilder(args);
+// As in production: a class whose dependencies are not all registered fails when it is asked
+// for, not at start.
+builder.Host.UseDefaultServiceProvider(o => o.ValidateOnBuild = false);
 
 builder.Services.AddControllers(o => o.Filters.Add<EndUserGateFilter>());
 builder.Services.AddSingleton<PgConnectionFactory>();

@@ -1,5 +1,25 @@
 namespace Application.Dtos;
 
+/// <summary>A dashboard with its items, as the dashboard page reads it.</summary>
+public sealed class DashboardDto
+{
+    public int Id { get; set; }
+    public string Title { get; set; } = "";
+    public string Reference { get; set; } = "";
+    public string Type { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string Json { get; set; } = "";
+    public string Role { get; set; } = "";
+    public string Bits { get; set; } = "{}";
+    public List<DashboardItemDto> Items { get; set; } = new();
+}
+
+public sealed class DashboardItemDto
+{
+    public int Id { get; set; }
+    public string Title { get; set; } = "";
+}
+
 public sealed class DashboardItemDataRequest
 {
     public int DashboardItemId { get; set; }

@@ -4,7 +4,7 @@ namespace Application.ServiceInterfaces;
 
 public interface IDashboardService
 {
-    Task<object?> GetDashboardAsync(string? reference, int? id, string authUser, string context, CancellationToken ct = default);
+    Task<DashboardDto?> GetDashboardAsync(string? reference, int? id, string authUser, string context, CancellationToken ct = default);
     Task<DashboardItemDataResponse> GetItemDataAsync(int dashboardItemId, Dictionary<string, string> markers, string authUser, int roleId, string pin, CancellationToken ct = default);
     Task UpdateBitAsync(int id, string field, bool state, CancellationToken ct = default);
     Task UpdateRolesAsync(int id, string roles, CancellationToken ct = default);

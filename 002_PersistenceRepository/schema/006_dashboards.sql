@@ -142,3 +142,28 @@ END
 $$;
 CREATE TRIGGER a_collectionclass_autoref BEFORE INSERT ON a_collectionclass
     FOR EACH ROW EXECUTE FUNCTION a_collectionclass_autoref();
+
+-- The editor's unpublished copy of a dashboard's JSON, and the published versions.
+CREATE TABLE brivelin_dashboarddraft (
+    brivelin_dashboardid int PRIMARY KEY REFERENCES brivelin_dashboard ON DELETE CASCADE,
+    json    text NOT NULL,
+    savedby text,
+    savedat timestamptz NOT NULL DEFAULT now()
+);
+
+CREATE TABLE brivelin_dashboardversion (
+    versionid            serial PRIMARY KEY,
+    brivelin_dashboardid int NOT NULL REFERENCES brivelin_dashboard ON DELETE CASCADE,
+    json        text NOT NULL,
+    publishedby text,
+    publishedat timestamptz NOT NULL DEFAULT now(),
+    note        text
+);
+
+-- Reusable parts that dashboards are built from.
+CREATE TABLE brivelin_object (
+    brivelin_objectid serial PRIMARY KEY,
+    name   text NOT NULL,
+    "type" text NOT NULL DEFAULT '',
+    json   text NOT NULL DEFAULT '{}'
+);

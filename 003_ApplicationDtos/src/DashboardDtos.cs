@@ -169,20 +169,137 @@ public sealed class BrivelinItemDataRequest
     public bool Draft { get; set; }
 }
 
-public sealed class BrivelinDashboardDto { }
-public sealed class BrivelinItemDataResponse { }
-public sealed class BrivelinEditorSchemaDto { }
-public sealed class BrivelinSaveRequest { }
-public sealed class BrivelinSaveResult { }
-public sealed class BrivelinPreviewDataRequest { }
-public sealed class BrivelinClassOption { }
-public sealed class BrivelinCollectionOption { }
-public sealed class BrivelinCollectionRef { }
-public sealed class BrivelinDraftSaveRequest { }
-public sealed class BrivelinDraftSaveResult { }
-public sealed class BrivelinDraftReview { }
-public sealed class BrivelinPublishRequest { }
-public sealed class BrivelinPublishResult { }
-public sealed class BrivelinVersionDto { }
-public sealed class BrivelinObjectDto { }
-public sealed class BrivelinObjectSaveRequest { }
+/// <summary>A dashboard as its page or the editor's preview reads it, the draft when asked.</summary>
+public sealed class BrivelinDashboardDto
+{
+    public int Id { get; set; }
+    public string Title { get; set; } = "";
+    public string Reference { get; set; } = "";
+    public string Type { get; set; } = "";
+    public string Json { get; set; } = "";
+    public bool IsDraft { get; set; }
+}
+
+/// <summary>The rows of one dashboard item, or why its query failed.</summary>
+public sealed class BrivelinItemDataResponse
+{
+    public List<Dictionary<string, object?>> Rows { get; set; } = new();
+    public string? Error { get; set; }
+}
+
+public sealed class BrivelinEditorSchemaDto
+{
+    public int Id { get; set; }
+    public string Title { get; set; } = "";
+    public string Reference { get; set; } = "";
+    public string Json { get; set; } = "";
+    public string? DraftJson { get; set; }
+}
+
+public sealed class BrivelinSaveRequest
+{
+    public int Id { get; set; }
+    public string Type { get; set; } = "";
+    public string? Description { get; set; }
+    public string Json { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string? RequestData { get; set; }
+    public string Reference { get; set; } = "";
+    public string? Role { get; set; }
+}
+
+public sealed class BrivelinSaveResult
+{
+    public int Id { get; set; }
+}
+
+/// <summary>An item's query to try before it is saved.</summary>
+public sealed class BrivelinPreviewDataRequest
+{
+    public string Query { get; set; } = "";
+    public Dictionary<string, string> Markers { get; set; } = new();
+}
+
+public sealed class BrivelinClassOption
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+}
+
+public sealed class BrivelinCollectionOption
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string CRef { get; set; } = "";
+}
+
+public sealed class BrivelinCollectionRef
+{
+    public int CollectionId { get; set; }
+    public string CRef { get; set; } = "";
+    public string ClassRef { get; set; } = "";
+}
+
+public sealed class BrivelinDraftSaveRequest
+{
+    public string Json { get; set; } = "";
+}
+
+public sealed class BrivelinDraftSaveResult
+{
+    public int Id { get; set; }
+    public string? SavedBy { get; set; }
+    public DateTime SavedAt { get; set; }
+}
+
+/// <summary>Each draft item run with the test markers; Ok when none failed.</summary>
+public sealed class BrivelinDraftReview
+{
+    public bool Ok { get; set; }
+    public List<BrivelinItemReview> Items { get; set; } = new();
+}
+
+public sealed class BrivelinItemReview
+{
+    public string Uuid { get; set; } = "";
+    public int RowCount { get; set; }
+    public string? Error { get; set; }
+}
+
+public sealed class BrivelinPublishRequest
+{
+    public string? Note { get; set; }
+    public Dictionary<string, string> TestMarkers { get; set; } = new();
+}
+
+/// <summary>A draft is published only when its review passes.</summary>
+public sealed class BrivelinPublishResult
+{
+    public bool Published { get; set; }
+    public int? VersionId { get; set; }
+    public BrivelinDraftReview Review { get; set; } = new();
+}
+
+public sealed class BrivelinVersionDto
+{
+    public int VersionId { get; set; }
+    public string? PublishedBy { get; set; }
+    public DateTime PublishedAt { get; set; }
+    public string? Note { get; set; }
+}
+
+public sealed class BrivelinObjectDto
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string Type { get; set; } = "";
+    public string Json { get; set; } = "";
+}
+
+public sealed class BrivelinObjectSaveRequest
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string Type { get; set; } = "";
+    public string Json { get; set; } = "";
+}

@@ -4,6 +4,7 @@ using System.Text.Json;
 using API.Authorization;
 using Application.Dtos;
 using Application.RepositoryInterfaces;
+using Application.ServiceInterfaces;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -134,5 +135,65 @@ INSERT INTO os (os, "version", buildnumber, insupport, releasedate) VALUES
         await settings.SetTargetOsAsync(1);
         Assert.Equal((1, true), ((await settings.GetTargetOsAsync()).TargetOsId, (await settings.GetTargetOsAsync()).Chosen));
         await Assert.ThrowsAsync<ArgumentException>(() => settings.SetTargetOsAsync(3));
+    }
+
+    [Fact]
+    public async Task Dashboard_service_reads_by_role_and_runs_an_items_query_with_markers()
+    {
+        await Seed();
+        await api.Db().ExecuteAsync("""UPDATE brivelin_dashboard SET json = '{"Items":[{"Uuid":"a1","Query":"SELECT @Team AS team, @RoleId AS role"}]}'""");
+        using var scope = api.Scope();
+        var svc = scope.ServiceProvider.GetRequiredService<IBrivelinDashboardService>();
+        Assert.Equal(1, (await svc.GetDashboardAsync("COSTS", null, "ann", "u1", Roles.Editor, new())).Id);
+        Assert.Null(await svc.GetDashboardAsync("COSTS", null, "ann", "u1", Roles.Viewer, new()));
+        var data = await svc.GetItemDataAsync(new BrivelinItemDataRequest { DashboardId = 1, ItemUuid = "a1", Markers = new() { ["Team"] = "Ops" } }, "ann", "u1", Roles.Admin);
+        Assert.Equal(("Ops", 1), ((string)data.Rows[0]["team"]!, (int)data.Rows[0]["role"]!));
+        var refused = await svc.GetPreviewDataAsync(new BrivelinPreviewDataRequest { Query = "DELETE FROM users" }, "ann", "u1", Roles.Admin);
+        Assert.Contains("read-only", refused.Error);
+    }
+
+    [Fact]
+    public async Task A_draft_is_reviewed_published_versioned_and_restored()
+    {
+        await Seed();
+        using var scope = api.Scope();
+        var svc = scope.ServiceProvider.GetRequiredService<IBrivelinDashboardService>();
+        await svc.SaveDraftAsync(1, new BrivelinDraftSaveRequest { Json = """{"Items":[{"Uuid":"b","Query":"SELECT nope"}]}""" }, "ann");
+        var failed = await svc.PublishDraftAsync(1, new BrivelinPublishRequest(), "ann", "u1", Roles.Admin);
+        Assert.False(failed.Published);
+        Assert.NotNull(Assert.Single(failed.Review.Items).Error);
+
+        await svc.SaveDraftAsync(1, new BrivelinDraftSaveRequest { Json = """{"Items":[{"Uuid":"b","Query":"SELECT 1 AS one"}]}""" }, "ann");
+        var published = await svc.PublishDraftAsync(1, new BrivelinPublishRequest { Note = "v2" }, "ann", "u1", Roles.Admin);
+        Assert.True(published.Published);
+        Assert.Contains("SELECT 1", (await svc.GetSchemaAsync(1)).Json);
+        var version = Assert.Single(await svc.GetVersionsAsync(1));
+        await svc.RestoreVersionAsync(1, version.VersionId, "ann");
+        Assert.Equal("{}", (await svc.GetSchemaAsync(1)).DraftJson);
+        await svc.DiscardDraftAsync(1);
+        Assert.Null((await svc.GetSchemaAsync(1)).DraftJson);
+    }
+
+    [Fact]
+    public async Task Dashboard_service_saves_lists_menus_and_options_and_objects_are_kept()
+    {
+        await Seed();
+        using var scope = api.Scope();
+        var svc = scope.ServiceProvider.GetRequiredService<IBrivelinDashboardService>();
+        var id = (await svc.SaveAsync(new BrivelinSaveRequest { Title = "New", Reference = "NEW", Json = "{}" })).Id;
+        Assert.Equal("New", (await svc.GetSchemaAsync(id)).Title);
+        await svc.DeleteAsync(id);
+        await api.Db().ExecuteAsync("INSERT INTO a_menu (parentid, name, url) VALUES (1, 'Costs', '/dashboard/COSTS'); INSERT INTO a_collection (collectionclassid, name, cref) VALUES (1, 'Old', 'MODELS_OLD')");
+        Assert.Equal("""[{"id":1,"name":"Reports","url":"","active":true,"children":[{"id":2,"name":"Costs","url":"/dashboard/COSTS","active":true,"children":[]}]}]""", await svc.GetMenuJsonAsync(null, true, null));
+        Assert.Equal("Models", Assert.Single(await svc.GetClassOptionsAsync()).Name);
+        Assert.Equal("MODELS_OLD", Assert.Single(await svc.GetClassCollectionsAsync(1)).CRef);
+        Assert.Equal("MODELS", (await svc.GetCollectionRefAsync(1))!.ClassRef);
+
+        var objects = scope.ServiceProvider.GetRequiredService<IBrivelinObjectService>();
+        var objectId = await objects.SaveAsync(new BrivelinObjectSaveRequest { Name = "Chart", Type = "bar" });
+        var copy = await objects.DuplicateAsync(objectId);
+        Assert.Equal("Chart (copy)", (await objects.GetAsync(copy))!.Name);
+        await objects.DeleteAsync(objectId);
+        Assert.Null(await objects.GetAsync(objectId));
     }
 }

@@ -144,7 +144,19 @@ LEFT JOIN (SELECT * FROM datamaintenancelog WHERE action = 'restore' ORDER BY lo
         await DataTables.LogAsync(conn, "beforeRestore", userName, current.Sum(t => t.Rows), tx, ct);
         await DataTables.TruncateAsync(conn, current, tx, ct);
         var tables = await DataTables.CountAsync(conn, "restore_source", tx, ct);
-        foreach (var t in tables)
+        // Tables are filled parents first, so each foreign key finds its row.
+        var edges = (await conn.QueryAsync<(string Child, string Parent)>(new CommandDefinition(
+            "SELECT conrelid::regclass::text, confrelid::regclass::text FROM pg_constraint WHERE contype = 'f' AND connamespace = 'public'::regnamespace",
+            transaction: tx, cancellationToken: ct))).ToList();
+        var pending = tables.ToList();
+        var ordered = new List<DataTableCountDto>();
+        while (pending.Count > 0)
+        {
+            var next = pending.FirstOrDefault(t => !edges.Any(e => e.Child == t.Table && e.Parent != t.Table && pending.Any(p => p.Table == e.Parent))) ?? pending[0];
+            ordered.Add(next);
+            pending.Remove(next);
+        }
+        foreach (var t in ordered)
         {
             var sql = await conn.ExecuteScalarAsync<string>(new CommandDefinition("SELECT format('INSERT INTO public.%I OVERRIDING SYSTEM VALUE SELECT * FROM restore_source.%I', @name, @name)", new { name = t.Table }, tx, cancellationToken: ct));
             await conn.ExecuteAsync(new CommandDefinition(sql!, transaction: tx, cancellationToken: ct));

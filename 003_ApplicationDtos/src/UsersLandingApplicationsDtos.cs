@@ -7,21 +7,23 @@ public sealed class UserCommentCreateRequest
     public string? Comment { get; set; }
 }
 
-public sealed class UserSystemDto { }
-public sealed class UserManagerListDto { }
-public sealed class UserAppOwnershipDto { }
-public sealed class UserAttributesDto { }
-public sealed class UserTrackerDto { }
-public sealed class UserCommentsDto { }
+public sealed class UserSystemDto { public string UserId { get; set; } = ""; public string ComputerName { get; set; } = ""; }
+public sealed class UserManagerListDto { public List<UserManagerDto> Managers { get; set; } = new(); }
+public sealed class UserAppOwnershipDto { public List<string> ApplicationIds { get; set; } = new(); }
+public sealed class UserAttributesDto { public List<ApplicationPropertyDto> Properties { get; set; } = new(); }
+public sealed class UserTrackerDto { public List<ApplicationPropertyDto> Entries { get; set; } = new(); }
+public sealed class UserManagerDto { public string UserId { get; set; } = ""; public string UserName { get; set; } = ""; }
+public sealed class UserCommentDto { public int CommentId { get; set; } public string Comment { get; set; } = ""; public string CreatedBy { get; set; } = ""; public DateTime CreatedAt { get; set; } }
+public sealed class UserCommentsDto { public List<UserCommentDto> Comments { get; set; } = new(); }
 
-public sealed class AssetLandingDto { }
-public sealed class ApplicationLandingDto { }
-public sealed class AppGroupLandingDto { }
-public sealed class UserLandingDto { }
-public sealed class AssetInsightsDto { }
-public sealed class UserInsightsDto { }
-public sealed class ApplicationInsightsDto { }
-public sealed class LandingCollectionOptionDto { }
+public sealed class AssetLandingDto { public string AssetId { get; set; } = ""; public string Name { get; set; } = ""; public string UserId { get; set; } = ""; }
+public sealed class ApplicationLandingDto { public string ApplicationId { get; set; } = ""; public string Name { get; set; } = ""; public string AppGroupName { get; set; } = ""; }
+public sealed class AppGroupLandingDto { public int AppGroupId { get; set; } public string Name { get; set; } = ""; public int AppCount { get; set; } }
+public sealed class UserLandingDto { public string UserId { get; set; } = ""; public string UserName { get; set; } = ""; public string Email { get; set; } = ""; }
+public sealed class AssetInsightsDto { public string AssetId { get; set; } = ""; public int AppCount { get; set; } }
+public sealed class UserInsightsDto { public string UserId { get; set; } = ""; public int AssetCount { get; set; } }
+public sealed class ApplicationInsightsDto { public string ApplicationId { get; set; } = ""; public int AssetCount { get; set; } }
+public sealed class LandingCollectionOptionDto { public int CollectionId { get; set; } public string Name { get; set; } = ""; public string ClassName { get; set; } = ""; }
 
 /// <summary>An application's flag attributes and 'Data' properties.</summary>
 public sealed class ApplicationAttributesDto

@@ -6,7 +6,8 @@ CREATE TABLE application (
     applicationid text PRIMARY KEY,
     name          text,
     version       text,
-    appgroupid    int REFERENCES appgroup
+    appgroupid    int REFERENCES appgroup,
+    manufacturer  text NOT NULL DEFAULT ''
 );
 
 CREATE TABLE property (
@@ -44,12 +45,13 @@ CREATE TABLE appdependency (
 CREATE TABLE asset (
     assetid text PRIMARY KEY,
     name    text NOT NULL DEFAULT '',
-    userid  text
+    userid  text,
+    status  text
 );
 
-CREATE TABLE assetapplication (
-    assetid       text NOT NULL,
-    applicationid text NOT NULL,
+CREATE TABLE asset_application (
+    assetid       text NOT NULL REFERENCES asset ON DELETE CASCADE,
+    applicationid text NOT NULL REFERENCES application ON DELETE CASCADE,
     PRIMARY KEY (assetid, applicationid)
 );
 

@@ -1,23 +1,4 @@
--- Item batches: assets and applications, which apps each asset has, and the prepared batches.
-CREATE TABLE IF NOT EXISTS application (
-    applicationid text PRIMARY KEY,
-    name          text NOT NULL DEFAULT '',
-    version       text NOT NULL DEFAULT '',
-    manufacturer  text NOT NULL DEFAULT ''
-);
-
-CREATE TABLE asset (
-    assetid text PRIMARY KEY,
-    name    text NOT NULL DEFAULT '',
-    status  text
-);
-
-CREATE TABLE asset_application (
-    assetid       text NOT NULL REFERENCES asset ON DELETE CASCADE,
-    applicationid text NOT NULL REFERENCES application ON DELETE CASCADE,
-    PRIMARY KEY (assetid, applicationid)
-);
-
+-- Item batches (over the application, asset and asset_application tables of 007): the prepared batches.
 -- A batch that sets one column of a table to one value on the listed items.
 CREATE TABLE item_batch (
     batchid    serial PRIMARY KEY,

@@ -15,8 +15,8 @@ public sealed class ItemBatchTests(ApiFactory api)
         await using var db = api.Db();
         await db.ExecuteAsync("""
 TRUNCATE asset, application, asset_application, item_batch, item_batch_app, a_collectionclass, a_collection RESTART IDENTITY CASCADE;
-INSERT INTO asset VALUES ('a1', 'PC1', 'live'), ('a2', 'PC2', 'old'), ('a3', 'PC3', 'old');
-INSERT INTO application VALUES ('p1', 'Word', '16', 'MS'), ('p2', 'Excel', '16', 'MS');
+INSERT INTO asset (assetid, name, status) VALUES ('a1', 'PC1', 'live'), ('a2', 'PC2', 'old'), ('a3', 'PC3', 'old');
+INSERT INTO application (applicationid, name, version, manufacturer) VALUES ('p1', 'Word', '16', 'MS'), ('p2', 'Excel', '16', 'MS');
 INSERT INTO asset_application VALUES ('a1', 'p1');
 INSERT INTO a_collectionclass (name, defaultcollectiontype) VALUES ('Models', 'Asset'), ('Teams', 'User');
 INSERT INTO a_collection (collectionclassid, name, owner) VALUES (1, 'Laptops', 'u1'), (1, 'Desktops', 'u9');

@@ -19,7 +19,7 @@ public sealed class UserLandingApplicationTests(ApiFactory api)
         await using var db = api.Db();
         await db.ExecuteAsync("""
 TRUNCATE users, appgroup, a_collectionclass, a_collection, contacts, comments, application, property,
-  applicationbit, appsitecounter, appdependency, asset, assetapplication RESTART IDENTITY CASCADE;
+  applicationbit, appsitecounter, appdependency, asset, asset_application RESTART IDENTITY CASCADE;
 INSERT INTO users (userid, username, email, manager, computername) VALUES
   ('u1', 'Ann', 'a@x.test', 'u2', 'PC-1'), ('u2', 'Bob', '', 'u3', NULL), ('u3', 'Cy', '', NULL, NULL);
 INSERT INTO appgroup (name) VALUES ('Office');
@@ -33,7 +33,7 @@ INSERT INTO a_collectionclass (name, defaultcollectiontype) VALUES ('Sites', 'Ap
 INSERT INTO a_collection (collectionclassid, name) VALUES (1, 'London');
 INSERT INTO appsitecounter VALUES ('app1', 1, 'ToBe', 4);
 INSERT INTO asset VALUES ('pc1', 'PC-1', 'u1');
-INSERT INTO assetapplication VALUES ('pc1', 'app1');
+INSERT INTO asset_application VALUES ('pc1', 'app1');
 """);
     }
 

@@ -42,7 +42,7 @@ INSERT INTO wizardstep VALUES ('setup', 1, 'Welcome', null), ('setup', 2, 'Tenan
 
         var graph = (await client.GetFromJsonAsync<JsonElement>("/wizard/global-properties?collective=Graph")).GetProperty("properties");
         Assert.Equal(("t2", "c1"), (graph.GetProperty("TenantId").GetString(), graph.GetProperty("ClientId").GetString()));
-        Assert.Contains("Graph", await client.GetFromJsonAsync<List<string>>("/wizard/global-properties/collectives"));
+        Assert.Contains("Graph", (await client.GetFromJsonAsync<List<string>>("/wizard/global-properties/collectives"))!);
         var named = (await client.GetFromJsonAsync<JsonElement>("/wizard/global-properties-by-name?names=Theme,%20ClientId")).GetProperty("properties");
         Assert.Equal(("dark", 2), (named.GetProperty("Theme").GetString(), named.EnumerateObject().Count()));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/wizard/global-properties-by-name?names=%20")).StatusCode);

@@ -83,4 +83,23 @@ INSERT INTO asset_application VALUES ('pc1', 'app1');
         Assert.Equal(("Word", false), (info.AppName, info.Matched));
         Assert.Equal("nope", (await repo.GetProductInfoAsync("nope")).ApplicationId);
     }
+
+    [Fact]
+    public async Task Landing_pages_and_insights_read_what_was_stored()
+    {
+        await Seed();
+        await api.Db().ExecuteAsync("INSERT INTO a_collectionclass (name, defaultcollectiontype) VALUES ('_Dev', 'Application'); INSERT INTO a_collection (collectionclassid, name) VALUES (1, 'Paris'), (2, 'Hidden'); INSERT INTO a_collectionitem VALUES (1, 'app1')");
+        using var scope = api.Scope();
+        var landing = scope.ServiceProvider.GetRequiredService<ILandingService>();
+        Assert.Equal(("Word", "Office"), ((await landing.GetApplicationAsync("app1"))!.Name, (await landing.GetApplicationAsync("app1"))!.AppGroupName));
+        Assert.Equal(2, (await landing.GetAppGroupAsync(1))!.AppCount);
+        Assert.Equal("u1", (await landing.GetAssetAsync("pc1"))!.UserId);
+        Assert.Equal("Ann", (await landing.GetUserAsync("u1"))!.UserName);
+        Assert.Equal(1, (await landing.GetAssetInsightsAsync("pc1"))!.AppCount);
+        Assert.Equal(1, (await landing.GetUserInsightsAsync("u1"))!.AssetCount);
+        Assert.Equal(1, (await landing.GetApplicationInsightsAsync("app1"))!.AssetCount);
+        Assert.Null(await landing.GetApplicationAsync("nope"));
+        Assert.Equal(["Paris"], (await landing.GetCollectionOptionsAsync("app1", "Application", false)).Select(o => o.Name));
+        Assert.Equal(["Hidden", "Paris"], (await landing.GetCollectionOptionsAsync("app1", "Application", true)).Select(o => o.Name).Order());
+    }
 }

@@ -24,6 +24,8 @@ foreach (var type in typeof(Program).Assembly.GetTypes()
                          && t.Namespace is "Service.Services" or "Persistence.Repository"))
     foreach (var contract in type.GetInterfaces().Where(i => i.Namespace?.StartsWith("Application.") == true))
         builder.Services.AddScoped(contract, type);
+// The import runs outlive their requests: one tracker for the whole app.
+builder.Services.AddSingleton<Application.ServiceInterfaces.IImportRunTracker, Service.Services.ImportRunTracker>();
 
 var jwt = builder.Configuration.GetSection("Jwt");
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)

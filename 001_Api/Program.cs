@@ -5,11 +5,15 @@
  */
 using System.Text;
 using Api.Filters;
+using Application.RepositoryInterfaces;
+using Application.ServiceInterfaces;
+using GALLANIX.Core.Web.Connectors;
 using API.Authorization;
 using API.Extensions;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
 using Persistence.Repository;
+using Service.Services;
 
 var builder = WebApplication.CreateBuilder(args);
 // As in production: a class whose dependencies are not all registered fails when it is asked
@@ -18,12 +22,21 @@ builder.Host.UseDefaultServiceProvider(o => o.ValidateOnBuild = false);
 
 builder.Services.AddControllers(o => o.Filters.Add<EndUserGateFilter>());
 builder.Services.AddSingleton<PgConnectionFactory>();
+builder.Services.AddHttpClient();
+
+// The plain Graph lists first, so that the syncs reading users or intuneManagedDevices run later.
+foreach (var (endpoint, url) in ConnectorRun.PlainEndpoints)
+    builder.Services.AddScoped<IGraphEndpointSync>(sp => new GraphJsonEndpointSync(endpoint, url, "M365",
+        sp.GetRequiredService<IM365GraphClient>(), sp.GetRequiredService<IM365StagingRepository>()));
 
 foreach (var type in typeof(Program).Assembly.GetTypes()
              .Where(t => t.IsClass && !t.IsAbstract && !t.IsNested
-                         && t.Namespace is "Service.Services" or "Persistence.Repository"))
+                         && t.Namespace is "Service.Services" or "Persistence.Repository"
+                         && t != typeof(GraphJsonEndpointSync)))
     foreach (var contract in type.GetInterfaces().Where(i => i.Namespace?.StartsWith("Application.") == true))
         builder.Services.AddScoped(contract, type);
+builder.Services.AddScoped<ConnectorRun>();
+builder.Services.AddHostedService<ConnectorRunHost>();
 
 var jwt = builder.Configuration.GetSection("Jwt");
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)

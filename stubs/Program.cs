@@ -1,6 +1,7 @@
 /*
  * STAND-IN host for the outside services the API calls (not the real services); see README "Stubs".
- * POST /signin/token {"name","userId","roleId"} answers {"token"}.
+ * POST /signin/token {"name","userId","roleId"} answers {"token"}; ConnectorStub serves the
+ * connector's outside services.
  */
 namespace Stubs;
 
@@ -15,6 +16,7 @@ public static class StubHost
 
         app.MapPost("/signin/token", (SignInRequest req, IConfiguration cfg) =>
             Results.Ok(new { token = SignInStub.Issue(cfg, req) }));
+        ConnectorStub.Map(app);
 
         return app;
     }

@@ -21,7 +21,7 @@ public sealed class ConnectorRunTests(ApiFactory api)
         while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
         var data = JsonNode.Parse(File.ReadAllText(Path.Combine(root, "stubs", "connector-data.json")))!.AsObject();
         edit?.Invoke(data);
-        var file = Path.GetTempFileName();
+        var file = Path.Combine(AppContext.BaseDirectory, "connector-data.test.json");
         await File.WriteAllTextAsync(file, data.ToJsonString());
         var stub = StubHost.Build(["--urls", "http://127.0.0.1:0", "--ConnectorStub:DataFile", file, "--ConnectorStub:PageSize", "1"]);
         await stub.StartAsync();

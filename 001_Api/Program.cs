@@ -32,7 +32,7 @@ foreach (var (endpoint, url) in ConnectorRun.PlainEndpoints)
 foreach (var type in typeof(Program).Assembly.GetTypes()
              .Where(t => t.IsClass && !t.IsAbstract && !t.IsNested
                          && t.Namespace is "Service.Services" or "Persistence.Repository"
-                         && t != typeof(GraphJsonEndpointSync)))
+                         && t != typeof(GraphJsonEndpointSync) && t != typeof(ImportRunTracker)))
     foreach (var contract in type.GetInterfaces().Where(i => i.Namespace?.StartsWith("Application.") == true))
         builder.Services.AddScoped(contract, type);
 // The import runs outlive their requests: one tracker for the whole app.

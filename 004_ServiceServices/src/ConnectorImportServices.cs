@@ -31,21 +31,12 @@ internal static class CsvFile
     /// </summary>
     public static async Task<List<Dictionary<string, string>>> ReadAsync(Stream file, string fileName, CancellationToken ct)
     {
-        string text;
-        if (fileName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
-        {
-            using var zip = new ZipArchive(file, ZipArchiveMode.Read);
-            var entry = zip.Entries.FirstOrDefault(e => e.Name.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
-                ?? throw new InvalidOperationException("The zip file holds no .csv file.");
-            using var reader = new StreamReader(entry.Open(), Encoding.UTF8);
-            text = await reader.ReadToEndAsync(ct);
-        }
-        else
-        {
-            using var reader = new StreamReader(file, Encoding.UTF8);
-            text = await reader.ReadToEndAsync(ct);
-        }
-        var records = Parse(text);
+        using var zip = fileName.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) ? new ZipArchive(file, ZipArchiveMode.Read) : null;
+        var csv = zip is null ? file
+            : (zip.Entries.FirstOrDefault(e => e.Name.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
+               ?? throw new InvalidOperationException("The zip file holds no .csv file.")).Open();
+        using var reader = new StreamReader(csv, Encoding.UTF8);
+        var records = Parse(await reader.ReadToEndAsync(ct));
         if (records.Count == 0) return [];
         var names = records[0].Select(h => string.Concat(Regex.Split(h.Trim(), "[^A-Za-z0-9]+").Where(w => w.Length > 0)
             .Select((w, i) => (i == 0 ? char.ToLowerInvariant(w[0]) : char.ToUpperInvariant(w[0])) + w[1..]))).ToList();
@@ -231,13 +222,7 @@ public sealed class AzureUsageImportService : IAzureUsageImportService
             }
             var start = Date("billingPeriodStartDate") ?? new DateTime(date.Year, date.Month, 1);
             if (!periods.TryGetValue((subscription, start), out var table))
-            {
-                periods[(subscription, start)] = table = new DataTable();
-                foreach (var (column, type) in new[] { ("subscriptionid", typeof(string)), ("billingperiodstartdate", typeof(DateTime)), ("date", typeof(DateTime)),
-                             ("metercategory", typeof(string)), ("metername", typeof(string)), ("resourceid", typeof(string)), ("resourcegroup", typeof(string)),
-                             ("quantity", typeof(double)), ("costinbillingcurrency", typeof(double)), ("billingcurrency", typeof(string)) })
-                    table.Columns.Add(column, type);
-            }
+                periods[(subscription, start)] = table = UsageTable();
             table.Rows.Add(subscription, start, date, Text("meterCategory"), Text("meterName"), Text("resourceId"), Text("resourceGroup"),
                 (object?)Number("quantity") ?? DBNull.Value, cost, Text("billingCurrency"));
         }
@@ -249,6 +234,17 @@ public sealed class AzureUsageImportService : IAzureUsageImportService
             result.Months.Add($"{subscription} {start:yyyy-MM}");
         }
         return result;
+    }
+
+    /// <summary>The azure_dailyusage columns that a usage file fills.</summary>
+    private static DataTable UsageTable()
+    {
+        var table = new DataTable();
+        foreach (var (column, type) in new[] { ("subscriptionid", typeof(string)), ("billingperiodstartdate", typeof(DateTime)), ("date", typeof(DateTime)),
+                     ("metercategory", typeof(string)), ("metername", typeof(string)), ("resourceid", typeof(string)), ("resourcegroup", typeof(string)),
+                     ("quantity", typeof(double)), ("costinbillingcurrency", typeof(double)), ("billingcurrency", typeof(string)) })
+            table.Columns.Add(column, type);
+        return table;
     }
 
     public async Task<AzureUsageProcessResultDto> ProcessAsync(Action<int>? onPipeRun, CancellationToken ct = default)

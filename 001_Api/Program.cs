@@ -16,11 +16,13 @@ using Persistence.Repository;
 using Service.Services;
 
 var builder = WebApplication.CreateBuilder(args);
-// As in production: a class whose dependencies are not all registered fails when it is asked
-// for, not at start.
-builder.Host.UseDefaultServiceProvider(o => o.ValidateOnBuild = false);
 
-builder.Services.AddControllers(o => o.Filters.Add<EndUserGateFilter>());
+// A blank or missing query value reaches the action, whose own handling answers it.
+builder.Services.AddControllers(o =>
+{
+    o.Filters.Add<EndUserGateFilter>();
+    o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
+});
 builder.Services.AddSingleton<PgConnectionFactory>();
 builder.Services.AddHttpClient();
 

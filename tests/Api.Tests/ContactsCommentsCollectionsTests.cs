@@ -41,6 +41,8 @@ INSERT INTO currency VALUES ('USD', '$', 1, false), ('EUR', '€', 0.9, true);
         var removed = await client.DeleteAsync($"/contacts/{contact.GetProperty("contactId").GetInt32()}?ref=AppGroup&id=1");
         Assert.Equal(0, (await removed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("contacts").GetArrayLength());
         Assert.Equal(HttpStatusCode.Forbidden, (await api.As(Roles.Viewer).GetAsync("/contacts?ref=AppGroup&id=1")).StatusCode);
+        var blank = await (await client.GetAsync("/contacts?ref=&id=1")).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("Contacts cannot be added to a  record here.", blank.GetProperty("errors")[0].GetString());
     }
 
     [Theory]
@@ -106,6 +108,7 @@ INSERT INTO currency VALUES ('USD', '$', 1, false), ('EUR', '€', 0.9, true);
         Assert.Equal("Obsolete", Assert.Single(mine.EnumerateArray()).GetProperty("name").GetString());
         Assert.Equal(2, (await api.As(Roles.Editor).GetFromJsonAsync<JsonElement>("/collection-editor?type=Device")).GetArrayLength());
         Assert.Equal(HttpStatusCode.BadRequest, (await viewer.GetAsync("/collection-editor?type=")).StatusCode);
+        Assert.Equal(0, (await viewer.GetFromJsonAsync<JsonElement>("/collection-editor/classes?type=")).GetArrayLength());
     }
 
     [Fact]

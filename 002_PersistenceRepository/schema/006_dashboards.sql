@@ -5,10 +5,6 @@ CREATE EXTENSION IF NOT EXISTS citext;
 CREATE OR REPLACE FUNCTION getglobalproperty(p_name text) RETURNS text LANGUAGE sql STABLE AS
 $$ SELECT fnglobalproperty(p_name) $$;
 
--- The settings form of the setter: the value's type and collective are not kept apart here.
-CREATE OR REPLACE FUNCTION setglobalproperty(p_name text, p_value text, p_type text, p_collective text) RETURNS void LANGUAGE sql AS
-$$ SELECT setglobalproperty(p_name, p_value) $$;
-
 CREATE TABLE brivelin_dashboard (
     brivelin_dashboardid serial PRIMARY KEY,
     "type"      text,

@@ -2,6 +2,11 @@
 -- to, and test script templates with their published copies and attachments.
 ALTER TABLE systemglobalproperties ADD COLUMN collective text NOT NULL DEFAULT '';
 
+-- The settings form of the setter keeps the property under its collective; the type is not kept.
+CREATE FUNCTION setglobalproperty(p_name text, p_value text, p_type text, p_collective text) RETURNS void LANGUAGE sql AS
+$$ INSERT INTO systemglobalproperties (propertyname, propertyvalue, collective) VALUES (p_name, p_value, p_collective)
+   ON CONFLICT (propertyname) DO UPDATE SET propertyvalue = EXCLUDED.propertyvalue, collective = EXCLUDED.collective $$;
+
 CREATE TABLE wizardstep (
     wizardname text NOT NULL,
     step       int  NOT NULL,

@@ -6,6 +6,7 @@
 using Application.Dtos;
 using Application.ServiceInterfaces;
 using Dapper;
+using Persistence.Configuration;
 using Persistence.Repository;
 
 namespace Service.Services;
@@ -78,7 +79,8 @@ WITH n AS (SELECT step FROM wizardstep WHERE wizardname = @WizardName AND step >
         await conn.ExecuteAsync(new CommandDefinition("""
 INSERT INTO systemglobalproperties (propertyname, propertyvalue, collective) VALUES (@name, @value, @collective)
 ON CONFLICT (propertyname) DO UPDATE SET propertyvalue = EXCLUDED.propertyvalue, collective = EXCLUDED.collective
-""", request.Properties.Select(p => new { name = p.Key, value = p.Value, collective = request.Collective }), tx, cancellationToken: ct));
+""", request.Properties.Select(p => new { name = p.Key, value = GlobalSecretProtector.Protect(p.Key, p.Value), collective = request.Collective }),
+            tx, cancellationToken: ct));
         await tx.CommitAsync(ct);
     }
 
@@ -96,12 +98,13 @@ ON CONFLICT (propertyname) DO UPDATE SET propertyvalue = EXCLUDED.propertyvalue,
         await conn.OpenAsync(ct);
         await using var tx = await conn.BeginTransactionAsync(ct);
         await conn.ExecuteAsync(new CommandDefinition("SELECT setglobalproperty(@name, @value)",
-            request.Properties.Select(p => new { name = p.Key, value = p.Value }), tx, cancellationToken: ct));
+            request.Properties.Select(p => new { name = p.Key, value = GlobalSecretProtector.Protect(p.Key, p.Value) }), tx, cancellationToken: ct));
         await tx.CommitAsync(ct);
     }
 
+    /// <summary>Secret values are stored protected, as M365StagingRepository stores them, and read back as saved.</summary>
     private static GlobalPropertiesResponse ToResponse(IEnumerable<(string Name, string? Value)> rows) =>
-        new() { Properties = rows.ToDictionary(r => r.Name, r => r.Value) };
+        new() { Properties = rows.ToDictionary(r => r.Name, r => r.Value is null ? null : GlobalSecretProtector.Unprotect(r.Name, r.Value)) };
 }
 
 public sealed class TestScriptTemplateService : ITestScriptTemplateService

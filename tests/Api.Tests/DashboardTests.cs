@@ -134,6 +134,8 @@ INSERT INTO os (os, "version", buildnumber, insupport, releasedate) VALUES
         Assert.Equal((2, false, 2), (before.TargetOsId, before.Chosen, before.Choices.Count));
         await settings.SetTargetOsAsync(1);
         Assert.Equal((1, true), ((await settings.GetTargetOsAsync()).TargetOsId, (await settings.GetTargetOsAsync()).Chosen));
+        var kept = await api.As().GetFromJsonAsync<JsonElement>("/wizard/global-properties?collective=Settings");
+        Assert.Equal("1", kept.GetProperty("properties").GetProperty("RefreshOS:TargetOs").GetString());
         await Assert.ThrowsAsync<ArgumentException>(() => settings.SetTargetOsAsync(3));
     }
 

@@ -3,7 +3,9 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using API.Authorization;
+using Application.RepositoryInterfaces;
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Api.Tests;
@@ -46,6 +48,21 @@ INSERT INTO wizardstep VALUES ('setup', 1, 'Welcome', null), ('setup', 2, 'Tenan
         var named = (await client.GetFromJsonAsync<JsonElement>("/wizard/global-properties-by-name?names=Theme,%20ClientId")).GetProperty("properties");
         Assert.Equal(("dark", 2), (named.GetProperty("Theme").GetString(), named.EnumerateObject().Count()));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/wizard/global-properties-by-name?names=%20")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Secret_properties_are_stored_protected_and_read_back_as_saved_by_either_side()
+    {
+        var client = api.As(Roles.Admin);
+        await client.PostAsJsonAsync("/wizard/global-properties-by-name", new { properties = new Dictionary<string, string> { ["CLIENT_SECRET"] = "s3" } });
+        using var scope = api.Scope();
+        var repo = scope.ServiceProvider.GetRequiredService<IM365StagingRepository>();
+        await repo.SetGlobalPropertyAsync("ServiceNow_ClientSecret", "s4");
+
+        Assert.StartsWith("enc:", await api.Db().ExecuteScalarAsync<string>("SELECT propertyvalue FROM systemglobalproperties WHERE propertyname = 'CLIENT_SECRET'"));
+        Assert.Equal("s3", await repo.GetGlobalPropertyAsync("CLIENT_SECRET"));
+        var named = (await client.GetFromJsonAsync<JsonElement>("/wizard/global-properties-by-name?names=CLIENT_SECRET,ServiceNow_ClientSecret")).GetProperty("properties");
+        Assert.Equal(("s3", "s4"), (named.GetProperty("CLIENT_SECRET").GetString(), named.GetProperty("ServiceNow_ClientSecret").GetString()));
     }
 
     [Fact]

@@ -16,16 +16,20 @@ internal static class DataTables
 {
     private const long LockKey = 9009;
 
-    public static async Task<NpgsqlConnection> OpenLockedAsync(PgConnectionFactory pg, CancellationToken ct)
+    /// <summary>
+    /// Opens the connection and a transaction that holds the lock until it ends, committed, rolled
+    /// back or refused, so only one clear, backup or restore runs at a time.
+    /// </summary>
+    public static async Task<NpgsqlTransaction> BeginLockedAsync(NpgsqlConnection conn, CancellationToken ct)
     {
-        var conn = pg.Create();
         await conn.OpenAsync(ct);
-        if (!await conn.ExecuteScalarAsync<bool>(new CommandDefinition("SELECT pg_try_advisory_lock(@LockKey)", new { LockKey }, cancellationToken: ct)))
+        var tx = await conn.BeginTransactionAsync(ct);
+        if (!await conn.ExecuteScalarAsync<bool>(new CommandDefinition("SELECT pg_try_advisory_xact_lock(@LockKey)", new { LockKey }, tx, cancellationToken: ct)))
         {
-            await conn.DisposeAsync();
+            await tx.DisposeAsync();
             throw new InvalidOperationException("A clear, backup or restore is already running.");
         }
-        return conn;
+        return tx;
     }
 
     public static async Task<List<DataTableCountDto>> CountAsync(IDbConnection conn, string schema, IDbTransaction? tx, CancellationToken ct)
@@ -87,8 +91,8 @@ public sealed class DataResetService : IDataResetService
 
     public async Task<DataResetResultDto> ResetAsync(string userName, CancellationToken ct)
     {
-        await using var conn = await DataTables.OpenLockedAsync(_pg, ct);
-        await using var tx = await conn.BeginTransactionAsync(ct);
+        await using var conn = _pg.Create();
+        await using var tx = await DataTables.BeginLockedAsync(conn, ct);
         var tables = await DataTables.CountAsync(conn, "public", tx, ct);
         var total = tables.Sum(t => t.Rows);
         if (total == 0) throw new InvalidOperationException("There is no data to clear.");
@@ -120,8 +124,8 @@ LEFT JOIN (SELECT * FROM datamaintenancelog WHERE action = 'restore' ORDER BY lo
 
     public async Task<DataBackupResultDto> BackupAsync(string userName, CancellationToken ct)
     {
-        await using var conn = await DataTables.OpenLockedAsync(_pg, ct);
-        await using var tx = await conn.BeginTransactionAsync(ct);
+        await using var conn = _pg.Create();
+        await using var tx = await DataTables.BeginLockedAsync(conn, ct);
         var tables = await DataTables.CopyOutAsync(conn, "backup", tx, ct);
         await DataTables.LogAsync(conn, "backup", userName, tables.Sum(t => t.Rows), tx, ct);
         await tx.CommitAsync(ct);
@@ -131,8 +135,8 @@ LEFT JOIN (SELECT * FROM datamaintenancelog WHERE action = 'restore' ORDER BY lo
     public async Task<DataBackupResultDto> RestoreAsync(DataBackupSource source, string userName, CancellationToken ct)
     {
         var (schema, action) = source == DataBackupSource.BeforeRestore ? ("before_restore", "beforeRestore") : ("backup", "backup");
-        await using var conn = await DataTables.OpenLockedAsync(_pg, ct);
-        await using var tx = await conn.BeginTransactionAsync(ct);
+        await using var conn = _pg.Create();
+        await using var tx = await DataTables.BeginLockedAsync(conn, ct);
         if (!await conn.ExecuteScalarAsync<bool>(new CommandDefinition("SELECT EXISTS (SELECT 1 FROM datamaintenancelog WHERE action = @action)", new { action }, tx, cancellationToken: ct)))
             throw new InvalidOperationException("There is no saved set to restore from.");
         // Move the chosen set aside first, so restoring from before_restore can itself be saved over.

@@ -40,4 +40,21 @@ public sealed class DataResetBackupTests(ApiFactory api)
         Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync("/settings/backup/restore", new { confirm = "RESTORE", source = "beforeRestore" })).StatusCode);
         Assert.Equal(["Later"], await Groups());
     }
+
+    [Fact]
+    public async Task A_backup_is_refused_only_while_another_holds_the_lock_and_leaves_no_lock_behind()
+    {
+        var admin = api.As(Roles.Admin);
+        await using var other = api.Db();
+        await other.OpenAsync();
+        await using (var tx = await other.BeginTransactionAsync())
+        {
+            await other.ExecuteAsync("SELECT pg_advisory_xact_lock(9009)", transaction: tx);
+            Assert.Equal(HttpStatusCode.Conflict, (await admin.PostAsync("/settings/backup", null)).StatusCode);
+        }
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => admin.GetAsync("/settings/clear-data")));
+        for (var i = 0; i < 4; i++)
+            Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync("/settings/backup", null)).StatusCode);
+        Assert.Equal(0, await other.ExecuteScalarAsync<long>("SELECT count(*) FROM pg_locks WHERE locktype = 'advisory' AND database = (SELECT oid FROM pg_database WHERE datname = current_database())"));
+    }
 }

@@ -1,6 +1,6 @@
 /*
- * Shapes of the connector imports: a file ingest outcome, the Azure usage load and process
- * results, and pipes with their steps and runs.
+ * Shapes of the connector imports: a file ingest outcome, a tracked import run, the Azure usage
+ * load and process results, and pipes with their steps and runs.
  */
 namespace Application.Dtos;
 
@@ -14,6 +14,30 @@ public sealed class FileIngestResultDto
     public bool EventFailed { get; set; }
     public string Message { get; set; } = "";
     public List<string> Errors { get; set; } = new();
+}
+
+/// <summary>
+/// One import run as the run tracker holds it: "staging", "running", "completed" or "failed", the
+/// staging progress, the chain steps, the attached pipe run and the outcome.
+/// </summary>
+public sealed class ImportRunDto
+{
+    public string Source { get; init; } = "";
+    public string Status { get; set; } = "staging";
+    public string? Label { get; set; }
+    public int? Current { get; set; }
+    public int? Total { get; set; }
+    public List<ImportRunStepDto> Steps { get; set; } = [];
+    public int? PipeRunId { get; set; }
+    public FileIngestResultDto? Result { get; set; }
+    public string? Error { get; set; }
+}
+
+/// <summary>One step of a run's chain ('S' a build section, 'E' an event) and how far it got.</summary>
+public sealed record ImportRunStepDto(char Type, int Position, string Label)
+{
+    public string Status { get; set; } = "pending";
+    public string? Error { get; set; }
 }
 
 /// <summary>What one Azure usage file loaded.</summary>

@@ -383,37 +383,18 @@ public sealed class CollectionService : ICollectionService
 /// <summary>The import runs of this process, kept in memory (one instance for the whole app).</summary>
 public sealed class ImportRunTracker : IImportRunTracker
 {
-    public sealed class Run
-    {
-        public string Source { get; init; } = "";
-        public string Status { get; set; } = "staging";
-        public string? Label { get; set; }
-        public int? Current { get; set; }
-        public int? Total { get; set; }
-        public List<ChainStep> Steps { get; set; } = [];
-        public int? PipeRunId { get; set; }
-        public FileIngestResultDto? Result { get; set; }
-        public string? Error { get; set; }
-    }
+    private readonly ConcurrentDictionary<string, ImportRunDto> _runs = new();
 
-    public sealed record ChainStep(char Type, int Position, string Label)
-    {
-        public string Status { get; set; } = "pending";
-        public string? Error { get; set; }
-    }
-
-    private readonly ConcurrentDictionary<string, Run> _runs = new();
-
-    public Run? Get(string runId) => _runs.GetValueOrDefault(runId);
+    public ImportRunDto? Get(string runId) => _runs.GetValueOrDefault(runId);
 
     public string BeginStaging(string? clientRunId, string source)
     {
         var runId = string.IsNullOrWhiteSpace(clientRunId) ? Guid.NewGuid().ToString("N") : clientRunId;
-        _runs[runId] = new Run { Source = source };
+        _runs[runId] = new ImportRunDto { Source = source };
         return runId;
     }
 
-    private void Update(string runId, Action<Run> change)
+    private void Update(string runId, Action<ImportRunDto> change)
     {
         if (!_runs.TryGetValue(runId, out var run)) return;
         lock (run) change(run);
@@ -423,7 +404,7 @@ public sealed class ImportRunTracker : IImportRunTracker
         => Update(runId, r => (r.Label, r.Current, r.Total) = (label, current, total));
 
     public void BeginChainSteps(string runId, IReadOnlyList<(char Type, int Position, string Label)> steps)
-        => Update(runId, r => { r.Status = "running"; r.Steps = steps.Select(s => new ChainStep(s.Type, s.Position, s.Label)).ToList(); });
+        => Update(runId, r => { r.Status = "running"; r.Steps = steps.Select(s => new ImportRunStepDto(s.Type, s.Position, s.Label)).ToList(); });
 
     public void StartStep(string runId, int index)
         => Update(runId, r => { if (r.Steps.ElementAtOrDefault(index) is { } s) s.Status = "running"; });

@@ -4,10 +4,8 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using API.Authorization;
-using Application.ServiceInterfaces;
+using Application.Dtos;
 using Dapper;
-using Microsoft.Extensions.DependencyInjection;
-using Service.Services;
 using Xunit;
 
 namespace Api.Tests;
@@ -29,16 +27,19 @@ public sealed class ConnectorImportTests(ApiFactory api)
         return new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", name } };
     }
 
-    private async Task<ImportRunTracker.Run> Finished(HttpResponseMessage accepted)
+    private async Task<ImportRunDto> Finished(HttpResponseMessage accepted)
         => await Finished(accepted, await accepted.Content.ReadFromJsonAsync<JsonElement>());
 
-    private async Task<ImportRunTracker.Run> Finished(HttpResponseMessage accepted, JsonElement body)
+    /// <summary>The run, followed by the run id of its 202 through GET /Connector/runs/{runId}.</summary>
+    private async Task<ImportRunDto> Finished(HttpResponseMessage accepted, JsonElement body)
     {
         Assert.Equal(HttpStatusCode.Accepted, accepted.StatusCode);
-        var runId = body.GetProperty("runId").GetString()!;
-        var tracker = (ImportRunTracker)api.Services.GetRequiredService<IImportRunTracker>();
-        for (var i = 0; i < 300 && tracker.Get(runId)!.Status is not ("completed" or "failed"); i++) await Task.Delay(100);
-        return tracker.Get(runId)!;
+        var route = $"/Connector/runs/{body.GetProperty("runId").GetString()}";
+        var client = api.As(Roles.Admin);
+        ImportRunDto run;
+        for (var i = 0; (run = (await client.GetFromJsonAsync<ImportRunDto>(route))!).Status is not ("completed" or "failed") && i < 300; i++)
+            await Task.Delay(100);
+        return run;
     }
 
     [Fact]
@@ -95,6 +96,7 @@ INSERT INTO a_pipestep VALUES (2, 1, 'event', 7);
 """);
         var admin = api.As(Roles.Admin);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/Connector/azure/usage", Upload("Name,Cost\nvm,1\n"))).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/Connector/runs/no-such-run")).StatusCode);
 
         var accepted = await admin.PostAsync("/Connector/azure/usage", Upload(
             "SubscriptionId,Date,MeterCategory,CostInBillingCurrency\ns1,2026-11-02,Storage,1.5\ns1,2026-11-03,Storage,2\ns1,2026-12-01,Compute,4\ns1,not a date,Storage,9\n"));

@@ -1,6 +1,6 @@
 /*
  * Keeps each import run's progress in memory: staging progress, chain steps, the attached pipe
- * run and the final outcome.
+ * run and the final outcome, read back by run id.
  */
 using Application.Dtos;
 
@@ -8,6 +8,8 @@ namespace Application.ServiceInterfaces;
 
 public interface IImportRunTracker
 {
+    /// <summary>The run with this id, or null when this process does not hold it.</summary>
+    ImportRunDto? Get(string runId);
     string BeginStaging(string? clientRunId, string source);
     void ReportStagingProgress(string runId, string label, int? current = null, int? total = null);
     void BeginChainSteps(string runId, IReadOnlyList<(char Type, int Position, string Label)> steps);

@@ -81,6 +81,11 @@ public sealed class ConnectorCsvController : ControllerBase
     public async Task<ActionResult<M365CsvDomainsDto>> CsvDomains(CancellationToken ct = default)
         => Ok(await _csv.GetDomainsAsync(ct));
 
+    /// <summary>A tracked run's state by the run id that a 202 handed out; 404 for one not held.</summary>
+    [HttpGet("runs/{runId}")]
+    public ActionResult<ImportRunDto> Run(string runId)
+        => _tracker.Get(runId) is { } run ? Ok(run) : NotFound(new { error = $"There is no import run {runId}." });
+
     [HttpDelete("csv/domains/saved")]
     public async Task<IActionResult> ClearSavedDomains(CancellationToken ct = default)
     {

@@ -1,6 +1,7 @@
 -- Connector imports: the run log, the JSON staged per run and endpoint, the optional Visio and
--- Project activity, SKU names, the licence report built from the staged data, Azure daily usage,
--- pipes with their events and runs, and the alerts posted when an import ends.
+-- Project activity, SKU names, the licence report and the Intune installs built from the staged
+-- data, Azure daily usage, pipes with their events and runs, and the alerts posted when an import
+-- ends.
 CREATE TABLE a_m365runlog (
     runid           uuid NOT NULL,
     endpoint        text NOT NULL,
@@ -87,9 +88,43 @@ BEGIN
     RETURN 3;
 END $$;
 
+-- The applications held against each known device; "source" has a key per source that reports
+-- one (Intune: its detected application id).
+CREATE TABLE appastasis (
+    deviceid   text NOT NULL,
+    devicename text,
+    appname    text,
+    appversion text,
+    publisher  text,
+    "source"   jsonb NOT NULL
+);
+
+-- Holds one run's Intune installed applications (intuneAppDevices, numbered against the
+-- intuneDetectedApps catalogue) against the devices of the same run's intuneManagedDevices, in
+-- place of those held before; returns 1, or 0 for a run that staged none.
+CREATE FUNCTION connector_process_intune(p_runid uuid) RETURNS int LANGUAGE plpgsql AS $$
+BEGIN
+    IF NOT EXISTS (SELECT 1 FROM stg_graphjson WHERE runid = p_runid AND endpoint = 'intuneAppDevices') THEN
+        RETURN 0;
+    END IF;
+    DELETE FROM appastasis WHERE "source" ? 'Intune';
+    WITH staged AS (
+        SELECT s.endpoint, e FROM stg_graphjson s CROSS JOIN LATERAL jsonb_array_elements(s.jsonvalue::jsonb) e
+        WHERE s.runid = p_runid AND s.endpoint IN ('intuneAppDevices', 'intuneDetectedApps', 'intuneManagedDevices'))
+    INSERT INTO appastasis (deviceid, devicename, appname, appversion, publisher, "source")
+    SELECT m.e->>'id', m.e->>'deviceName', c.e->>'displayName', c.e->>'version', c.e->>'publisher',
+           jsonb_build_object('Intune', c.e->>'id')
+    FROM staged d
+    CROSS JOIN LATERAL jsonb_array_elements_text(CASE jsonb_typeof(d.e->'apps') WHEN 'array' THEN d.e->'apps' ELSE '[]' END) n
+    JOIN staged c ON c.endpoint = 'intuneDetectedApps' AND c.e->>'n' = n
+    JOIN staged m ON m.endpoint = 'intuneManagedDevices' AND m.e->>'id' = d.e->>'deviceId'
+    WHERE d.endpoint = 'intuneAppDevices';
+    RETURN 1;
+END $$;
+
 -- Processes one run's staged data; returns the number of sections built.
 CREATE FUNCTION connector_processrun(p_runid uuid) RETURNS int LANGUAGE sql AS
-$$ SELECT o365_processdata_fromstaging(p_runid) $$;
+$$ SELECT o365_processdata_fromstaging(p_runid) + connector_process_intune(p_runid) $$;
 
 CREATE TABLE azure_dailyusage (
     subscriptionid         text NOT NULL,

@@ -182,17 +182,19 @@ public sealed class IntuneAppDevicesSync : IGraphEndpointSync
                             // which keeps it out of the missing count.
                             lock (perDevice) perDevice[i] ??= Array.Empty<int>();
                             Interlocked.Exchange(ref failedInARow, 0);
-                            return;
                         }
-                        // Keeps the failure that got here first as the reason reported later,
-                        // either thrown or put into Note.
-                        firstFailure ??= ex;
-                        // The tenth failure since the last success cancels stop; nine failures,
-                        // then a success, then nine more does not stop the run.
-                        if (Interlocked.Increment(ref failedInARow) >= StopAfterConsecutiveFailures) stop.Cancel();
+                        else
+                        {
+                            // Keeps the failure that got here first as the reason reported later,
+                            // either thrown or put into Note.
+                            firstFailure ??= ex;
+                            // The tenth failure since the last success cancels stop; nine failures,
+                            // then a success, then nine more does not stop the run.
+                            if (Interlocked.Increment(ref failedInARow) >= StopAfterConsecutiveFailures) stop.Cancel();
+                        }
                     }
-                    // Failed devices also reach this point; the same every test as in Heartbeat
-                    // decides which counts get written.
+                    // Failed devices and those that left Intune also reach this point; the same
+                    // every test as in Heartbeat decides which counts get written.
                     if (Interlocked.Increment(ref done) is var n && (n == devices.Count || n % every == 0)) await Heartbeat(n);
                 });
         }

@@ -62,6 +62,23 @@ public sealed class ConnectorRunTests(ApiFactory api)
     }
 
     [Fact]
+    public async Task Every_intune_device_is_counted_and_its_installs_held_against_the_devices_of_the_run()
+    {
+        await using var stub = await StartStubAsync(d => d["graph/beta/deviceManagement/managedDevices"]!.AsArray()
+            .Add(new JsonObject { ["id"] = "d3", ["deviceName"] = "PC-3", ["operatingSystem"] = "Windows" }));
+        using var scope = api.Scope();
+        var repo = scope.ServiceProvider.GetRequiredService<IM365StagingRepository>();
+
+        var outcome = await scope.ServiceProvider.GetRequiredService<ConnectorRun>().RunAsync();
+
+        var apps = Assert.Single(await repo.GetRunEndpointsAsync(outcome.RunId), e => e.Endpoint == "intuneAppDevices");
+        Assert.Equal((true, 3, 3), (apps.Success, apps.ProgressCurrent, apps.ProgressTotal));
+        await using var db = api.Db();
+        Assert.Equal(["PC-1 Editor", "PC-1 Viewer", "PHONE-2 Editor"], await db.QueryAsync<string>("SELECT devicename || ' ' || appname FROM appastasis ORDER BY 1"));
+        Assert.Equal((3L, 3L), (outcome.IntuneInstallsHeld, await repo.CountIntuneInstallsAsync()));
+    }
+
+    [Fact]
     public async Task An_endpoint_answering_an_error_is_recorded_failed_while_the_others_complete()
     {
         await using var stub = await StartStubAsync(d => d.Remove("graph/beta/subscribedSkus"));

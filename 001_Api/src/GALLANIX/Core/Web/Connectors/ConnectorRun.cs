@@ -2,8 +2,8 @@
  * One connector run: gets a token for each resource the registered syncs name (a resource whose
  * credentials are not set is left out), logs the run's endpoints, runs each sync in registration
  * order recording its start and completion (a failure is logged and the next sync goes on), then
- * processes the staged data, composes the outcome's message and posts it as an alert.
- * ConnectorRunHost starts it once a day through the day claim.
+ * processes the staged data, counts the Intune installs held, composes the outcome's message and
+ * posts it as an alert. ConnectorRunHost starts it once a day through the day claim.
  */
 using Application.Dtos;
 using Application.RepositoryInterfaces;
@@ -70,6 +70,7 @@ public sealed class ConnectorRun(IEnumerable<IGraphEndpointSync> syncs, IM365Sta
             try
             {
                 outcome.SectionsLoaded = await repo.ProcessRunAsync(outcome.RunId, ct) + await repo.ProcessSecurityRunAsync(outcome.RunId, ct);
+                outcome.IntuneInstallsHeld = await repo.CountIntuneInstallsAsync(ct);
                 outcome.PipeStatus = "completed";
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)

@@ -17,7 +17,7 @@ CREATE TABLE brivelin_dashboard (
     bits        jsonb NOT NULL DEFAULT '{}'
 );
 
--- Adds (p_id 0) or changes a dashboard and gives back its id.
+-- Adds (p_id 0) or changes a dashboard and gives back its id (0 when there was none to change).
 CREATE FUNCTION jobsondashboardaddeditdo(p_id int, p_type text, p_des text, p_json text, p_title text,
                                          p_rdt text, p_reference text, p_role text) RETURNS int LANGUAGE plpgsql AS
 $$
@@ -28,20 +28,11 @@ BEGIN
     ELSE
         UPDATE brivelin_dashboard SET "type" = p_type, description = p_des, json = p_json, title = p_title,
                requestdata = p_rdt, reference = p_reference, "role" = p_role WHERE brivelin_dashboardid = p_id;
+        IF NOT FOUND THEN p_id := 0; END IF;
     END IF;
     RETURN p_id;
 END
 $$;
-
--- One item of a dashboard: its query reads the request's markers, @AuthUser, @RoleId and @Pin as
--- parameters; the money columns are converted to the display currency.
-CREATE TABLE brivelin_dashboarditem (
-    brivelin_dashboarditemid serial PRIMARY KEY,
-    brivelin_dashboardid     int NOT NULL REFERENCES brivelin_dashboard ON DELETE CASCADE,
-    title        text NOT NULL DEFAULT '',
-    query        text NOT NULL,
-    moneycolumns text[] NOT NULL DEFAULT '{}'
-);
 
 CREATE TABLE dashboard_snapshot (
     id        serial PRIMARY KEY,

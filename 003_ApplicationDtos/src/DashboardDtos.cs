@@ -14,15 +14,16 @@ public sealed class DashboardDto
     public List<DashboardItemDto> Items { get; set; } = new();
 }
 
+/// <summary>One of a dashboard's items, by the Uuid the editor gives it.</summary>
 public sealed class DashboardItemDto
 {
-    public int Id { get; set; }
+    public string Id { get; set; } = "";
     public string Title { get; set; } = "";
 }
 
 public sealed class DashboardItemDataRequest
 {
-    public int DashboardItemId { get; set; }
+    public string DashboardItemId { get; set; } = "";
     public Dictionary<string, string> Markers { get; set; } = new();
 }
 

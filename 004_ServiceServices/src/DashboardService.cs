@@ -12,6 +12,13 @@ namespace Service.Services;
 
 public sealed class DashboardService : IDashboardService, ITaskMonitorService
 {
+    /// <summary>
+    /// The items as the editor saves them: in each dashboard d's JSON "Items" (e), named by their
+    /// Uuid, with a Title, a Query and the MoneyColumns to convert; a blank JSON holds none.
+    /// </summary>
+    private const string EditorItems =
+        "brivelin_dashboard d CROSS JOIN LATERAL jsonb_array_elements(coalesce(nullif(btrim(d.json), '')::jsonb -> 'Items', '[]')) e";
+
     private readonly PgConnectionFactory _pg;
 
     public DashboardService(PgConnectionFactory pg) => _pg = pg;
@@ -26,19 +33,21 @@ SELECT brivelin_dashboardid AS "Id", coalesce(title, '') AS "Title", coalesce(re
 FROM brivelin_dashboard WHERE (@id IS NOT NULL AND brivelin_dashboardid = @id) OR (@id IS NULL AND reference = @reference::citext)
 """, new { id, reference }, cancellationToken: ct));
         if (dashboard is null) return null;
-        dashboard.Items = (await conn.QueryAsync<DashboardItemDto>(new CommandDefinition(
-            "SELECT brivelin_dashboarditemid AS \"Id\", title AS \"Title\" FROM brivelin_dashboarditem WHERE brivelin_dashboardid = @Id ORDER BY 1",
-            new { dashboard.Id }, cancellationToken: ct))).AsList();
+        dashboard.Items = (await conn.QueryAsync<DashboardItemDto>(new CommandDefinition($"""
+            SELECT e->>'Uuid' AS "Id", coalesce(e->>'Title', '') AS "Title"
+            FROM {EditorItems} WHERE d.brivelin_dashboardid = @Id
+            """, new { dashboard.Id }, cancellationToken: ct))).AsList();
         return dashboard;
     }
 
     /// <summary>Runs the item's stored query with the markers, user, role and pin as parameters.</summary>
-    public async Task<DashboardItemDataResponse> GetItemDataAsync(int dashboardItemId, Dictionary<string, string> markers, string authUser, int roleId, string pin, CancellationToken ct = default)
+    public async Task<DashboardItemDataResponse> GetItemDataAsync(string dashboardItemId, Dictionary<string, string> markers, string authUser, int roleId, string pin, CancellationToken ct = default)
     {
         await using var conn = _pg.Create();
-        var item = await conn.QueryFirstOrDefaultAsync<(string Query, string[] MoneyColumns)>(new CommandDefinition(
-            "SELECT query, moneycolumns FROM brivelin_dashboarditem WHERE brivelin_dashboarditemid = @dashboardItemId",
-            new { dashboardItemId }, cancellationToken: ct));
+        var item = await conn.QueryFirstOrDefaultAsync<(string Query, string[] MoneyColumns)>(new CommandDefinition($"""
+            SELECT e->>'Query', ARRAY(SELECT jsonb_array_elements_text(coalesce(e->'MoneyColumns', '[]')))
+            FROM {EditorItems} WHERE e->>'Uuid' = @dashboardItemId
+            """, new { dashboardItemId }, cancellationToken: ct));
         if (item.Query is null) throw new KeyNotFoundException($"There is no dashboard item {dashboardItemId}.");
         var args = new DynamicParameters();
         foreach (var (name, value) in markers ?? new()) args.Add(name.TrimStart('@'), value);

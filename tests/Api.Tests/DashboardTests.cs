@@ -23,9 +23,9 @@ TRUNCATE users, brivelin_dashboard, dashboard_snapshot, dashboard_recipient, a_m
 DELETE FROM systemglobalproperties;
 INSERT INTO users VALUES ('u1', 'Ann', 'ann@x.test'), ('u4', 'Eve', 'eve@x.test');
 INSERT INTO currency VALUES ('EUR', '€', 0.5, true);
-INSERT INTO brivelin_dashboard ("type", json, title, reference, "role") VALUES ('Standard', '{}', 'Costs', 'COSTS', '1,2');
-INSERT INTO brivelin_dashboarditem (brivelin_dashboardid, title, query, moneycolumns)
-VALUES (1, 'Spend', 'SELECT @Team AS team, 10.0 AS cost, @AuthUser AS who', '{cost}');
+INSERT INTO brivelin_dashboard ("type", json, title, reference, "role") VALUES ('Standard',
+    '{"Items":[{"Uuid":"spend","Title":"Spend","Query":"SELECT @Team AS team, 10.0 AS cost, @AuthUser AS who","MoneyColumns":["cost"]}]}',
+    'Costs', 'COSTS', '1,2');
 INSERT INTO a_menu (name, url) VALUES ('Reports', '');
 INSERT INTO a_collectionclass (name, defaultcollectiontype) VALUES ('Models', 'Device');
 """);
@@ -44,7 +44,7 @@ INSERT INTO a_collectionclass (name, defaultcollectiontype) VALUES ('Models', 'D
     public async Task Item_data_comes_back_with_money_converted_and_a_pin_handed_out()
     {
         await Seed();
-        var answer = await api.As(Roles.Viewer).PostAsJsonAsync("/Dashboard/itemdata", new { dashboardItemId = 1, markers = new { Team = "Sales" } });
+        var answer = await api.As(Roles.Viewer).PostAsJsonAsync("/Dashboard/itemdata", new { dashboardItemId = "spend", markers = new { Team = "Sales" } });
         Assert.True(answer.Headers.Contains("X-Pin"));
         var data = await answer.Content.ReadFromJsonAsync<JsonElement>();
         var row = data.GetProperty("rows")[0];
@@ -169,9 +169,13 @@ INSERT INTO os (os, "version", buildnumber, insupport, releasedate) VALUES
         var published = await svc.PublishDraftAsync(1, new BrivelinPublishRequest { Note = "v2" }, "ann", "u1", Roles.Admin);
         Assert.True(published.Published);
         Assert.Contains("SELECT 1", (await svc.GetSchemaAsync(1)).Json);
+        var page = api.As(Roles.Viewer);
+        Assert.Equal("b", (await page.GetFromJsonAsync<JsonElement>("/Dashboard?ref=COSTS")).GetProperty("items")[0].GetProperty("id").GetString());
+        var data = await (await page.PostAsJsonAsync("/Dashboard/itemdata", new { dashboardItemId = "b" })).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(1, data.GetProperty("rows")[0].GetProperty("one").GetInt32());
         var version = Assert.Single(await svc.GetVersionsAsync(1));
         await svc.RestoreVersionAsync(1, version.VersionId, "ann");
-        Assert.Equal("{}", (await svc.GetSchemaAsync(1)).DraftJson);
+        Assert.Contains("Spend", (await svc.GetSchemaAsync(1)).DraftJson);
         await svc.DiscardDraftAsync(1);
         Assert.Null((await svc.GetSchemaAsync(1)).DraftJson);
     }
@@ -184,6 +188,7 @@ INSERT INTO os (os, "version", buildnumber, insupport, releasedate) VALUES
         var svc = scope.ServiceProvider.GetRequiredService<IBrivelinDashboardService>();
         var id = (await svc.SaveAsync(new BrivelinSaveRequest { Title = "New", Reference = "NEW", Json = "{}" })).Id;
         Assert.Equal("New", (await svc.GetSchemaAsync(id)).Title);
+        Assert.Equal(0, (await svc.SaveAsync(new BrivelinSaveRequest { Id = 99, Title = "Gone", Json = "{}" })).Id);
         await svc.DeleteAsync(id);
         await api.Db().ExecuteAsync("INSERT INTO a_menu (parentid, name, url) VALUES (1, 'Costs', '/dashboard/COSTS'); INSERT INTO a_collection (collectionclassid, name, cref) VALUES (1, 'Old', 'MODELS_OLD')");
         Assert.Equal("""[{"id":1,"name":"Reports","url":"","active":true,"children":[{"id":2,"name":"Costs","url":"/dashboard/COSTS","active":true,"children":[]}]}]""", await svc.GetMenuJsonAsync(null, true, null));

@@ -5,7 +5,7 @@ namespace Application.ServiceInterfaces;
 public interface IDashboardService
 {
     Task<DashboardDto?> GetDashboardAsync(string? reference, int? id, string authUser, string context, CancellationToken ct = default);
-    Task<DashboardItemDataResponse> GetItemDataAsync(int dashboardItemId, Dictionary<string, string> markers, string authUser, int roleId, string pin, CancellationToken ct = default);
+    Task<DashboardItemDataResponse> GetItemDataAsync(string dashboardItemId, Dictionary<string, string> markers, string authUser, int roleId, string pin, CancellationToken ct = default);
     Task UpdateBitAsync(int id, string field, bool state, CancellationToken ct = default);
     Task UpdateRolesAsync(int id, string roles, CancellationToken ct = default);
     Task<int> CreateSnapshotAsync(string dashRef, string name, string data, string authUserId, CancellationToken ct = default);

@@ -1,3 +1,8 @@
+/*
+ * Shapes used by the connectors: one connector's client-credential settings, with a check that
+ * tenant, client id and secret are all set; an import filter value with its staged row count; and
+ * the run log's rows, per endpoint and per run.
+ */
 namespace Application.Dtos;
 
 /// <summary>Client-credential settings for one connector, as LoadTokenOptionsAsync reads them.</summary>

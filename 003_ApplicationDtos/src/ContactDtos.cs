@@ -1,3 +1,8 @@
+/*
+ * Plain data shapes for the contacts on items (the list, one contact, a user found by the lookup
+ * and the add request), for the comments on records (the add request and one comment), for the
+ * display currency, and for the collection classes and collections the collection editor lists.
+ */
 namespace Application.Dtos;
 
 /// <summary>The contacts on one item, with the contact types it takes.</summary>

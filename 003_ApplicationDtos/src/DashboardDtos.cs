@@ -1,3 +1,9 @@
+/*
+ * Plain data shapes for dashboards: the dashboard page's dashboard and item data with the flag,
+ * role, snapshot and recipient requests, the task monitor's reports, the target OS settings, the
+ * settings page's dashboard duplicate and rename results and class creation, and the Brivelin
+ * dashboards with their items, editor schema, drafts, reviews, publishing, versions and objects.
+ */
 namespace Application.Dtos;
 
 /// <summary>A dashboard with its items, as the dashboard page reads it.</summary>

@@ -1,3 +1,8 @@
+/*
+ * Shapes of the data reset and backup actions: the saved set a restore reads from, table row
+ * counts, what a clear would remove and what it removed, the backup status, and the outcome of a
+ * backup or restore.
+ */
 namespace Application.Dtos;
 
 /// <summary>The saved set a restore reads from.</summary>

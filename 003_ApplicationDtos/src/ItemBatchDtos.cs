@@ -1,3 +1,9 @@
+/*
+ * Requests and answers of item batches: the settable columns of a table, the prepare and execute
+ * steps of a batch that sets one column over a list of items, and the batches that assign an
+ * application to assets, with the candidate applications, collection classes, collections and
+ * application details they show.
+ */
 namespace Application.Dtos;
 
 /// <summary>The columns of a table that an item batch can set.</summary>

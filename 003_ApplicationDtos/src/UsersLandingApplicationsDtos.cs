@@ -1,3 +1,8 @@
+/*
+ * Plain data shapes for the user profile tabs (system, managers, app ownership, attributes, tracker
+ * and comments), the landing and insight pages of assets, applications, application groups and
+ * users, and an application's attributes, distribution, dependencies and product information.
+ */
 // DTOs of the user tabs, the landing pages and the application inventory views.
 namespace Application.Dtos;
 

@@ -1,3 +1,8 @@
+/*
+ * Shapes of the setup wizard endpoints (a step and the advance request), of global properties and
+ * their save requests, and of test script templates with their save request, workflow answer and
+ * attachment upload.
+ */
 namespace Application.Dtos;
 
 /// <summary>One step of a setup wizard as the wizard endpoints return it.</summary>

@@ -1,3 +1,7 @@
+/*
+ * Holds the rest of the AzureAssessmentsSync class, whose other part is in AzureAssessmentsSync.cs:
+ * the Graph client, staging repository and logger fields that its constructor sets.
+ */
 using Application.RepositoryInterfaces;
 using Application.ServiceInterfaces;
 using Microsoft.Extensions.Logging;

@@ -1,3 +1,8 @@
+/*
+ * Adds GetAllItemsByResourceAsync to IM365GraphClient: reads every value of a Graph list for a
+ * resource with the current token of a ConnectorTokenSource, against the beta endpoint unless told
+ * otherwise.
+ */
 using System.Text.Json;
 using Application.ServiceInterfaces;
 

@@ -1,3 +1,8 @@
+/*
+ * Turns the exception of a failed call into a message an operator can act on: a refused token
+ * (401), a missing permission (403), throttling (429), any other HTTP status and a timeout each get
+ * a sentence, and any other exception keeps its own message.
+ */
 using System.Net;
 
 namespace Service.Services;

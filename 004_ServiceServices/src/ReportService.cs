@@ -1,3 +1,6 @@
+/*
+ * Implements IReportService, which declares no members yet, so the class is empty.
+ */
 using Application.ServiceInterfaces;
 
 namespace Service.Services;

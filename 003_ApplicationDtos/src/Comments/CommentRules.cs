@@ -1,3 +1,10 @@
+/*
+ * Decides who may read and start comment threads. Threads exist only on the tables listed in
+ * Tables, matched without regard to case. Admins, editors and viewers may read them, only admins
+ * and editors may start one, and end users may do neither.
+ */
+using API.Authorization;
+
 namespace Application.Comments;
 
 /// <summary>
@@ -9,10 +16,10 @@ public static class CommentRules
     public static readonly IReadOnlyList<string> Tables = new[] { "Application", "AppGroup", "Asset", "User", "A_Collection" };
 
     public static bool CanRead(string? table, int roleId)
-        => IsCommentTable(table) && roleId is >= 1 and <= 3;
+        => IsCommentTable(table) && roleId is >= Roles.Admin and <= Roles.Viewer;
 
     public static bool CanAdd(string? table, int roleId)
-        => IsCommentTable(table) && roleId is 1 or 2;
+        => IsCommentTable(table) && roleId is Roles.Admin or Roles.Editor;
 
     private static bool IsCommentTable(string? table)
         => Tables.Contains(table ?? "", StringComparer.OrdinalIgnoreCase);

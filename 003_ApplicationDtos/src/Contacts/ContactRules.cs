@@ -1,3 +1,8 @@
+/*
+ * Fixed rules for contacts: AppGroup, A_CollectionClass and A_Collection take contacts of the types
+ * Owner and Contact, and Owner holds one person only. Item and contact type lookups ignore case and
+ * answer with the spelling kept here, or null when the name is not allowed.
+ */
 namespace Application.Contacts;
 
 /// <summary>

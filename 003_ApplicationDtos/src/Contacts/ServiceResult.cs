@@ -1,3 +1,7 @@
+/*
+ * A generic service answer: either success carrying a value, or failure carrying the error messages
+ * to show the user. Instances are made only through Success and Fail.
+ */
 namespace Application.Contacts;
 
 /// <summary>A service answer: the value on success, or the errors to show the user.</summary>

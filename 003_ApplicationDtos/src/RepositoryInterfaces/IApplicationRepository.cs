@@ -1,3 +1,7 @@
+/*
+ * Storage of an application's inventory records: its attributes, its distribution for a scope, its
+ * dependencies with adding and removing a link, and its product information.
+ */
 // Reads and changes an application's inventory records (attributes, distribution, dependencies, product info).
 using Application.Dtos;
 

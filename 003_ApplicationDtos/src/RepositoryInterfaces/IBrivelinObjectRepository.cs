@@ -1,3 +1,8 @@
+/*
+ * Storage interfaces for Brivelin objects (get, save, delete and duplicate by id) and for the
+ * settings page: the target OS setting, the dashboard list, duplicating and renaming a dashboard,
+ * and creating a class.
+ */
 using Application.Dtos;
 
 namespace Application.RepositoryInterfaces;

@@ -1,3 +1,7 @@
+/*
+ * Storage of the contacts on items: an item's name, a user lookup, adding a contact (replacing the
+ * existing one when asked), deleting one, and listing an item's contacts.
+ */
 using Application.Dtos;
 
 namespace Application.RepositoryInterfaces;

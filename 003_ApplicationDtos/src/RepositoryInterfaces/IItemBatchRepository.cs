@@ -1,3 +1,7 @@
+/*
+ * Storage of item batches: reads the settable columns of a table, then prepares and executes a
+ * batch that sets one column over a list of items on behalf of the acting user.
+ */
 using Application.Dtos;
 
 namespace Application.RepositoryInterfaces;

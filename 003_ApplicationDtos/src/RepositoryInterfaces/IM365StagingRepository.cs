@@ -1,3 +1,9 @@
+/*
+ * Storage behind the connector runs: loads a connector's token settings, claims the daily run,
+ * records each run endpoint's start, progress and outcome, stages and reads the raw Graph JSON,
+ * filters staged data by user domain, processes a staged run, reads and sets global properties,
+ * lists the run log, and loads and processes the Azure daily usage.
+ */
 using Application.Dtos;
 
 namespace Application.RepositoryInterfaces;

@@ -1,3 +1,9 @@
+/*
+ * Service interfaces for Brivelin dashboards and objects. Dashboards: reading a dashboard, its item
+ * data and the menu, the editor's schema, save and delete, previewing a query, class and collection
+ * options, and the draft workflow of save, discard, review, publish and version restore. Objects:
+ * get, save, delete and duplicate by id.
+ */
 using Application.Dtos;
 
 namespace Application.ServiceInterfaces;

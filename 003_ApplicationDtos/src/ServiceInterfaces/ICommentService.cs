@@ -1,3 +1,7 @@
+/*
+ * Service interfaces for reading and adding comments on a record, the current display currency,
+ * the collection editor's types, classes and collections, and the list of all collection classes.
+ */
 using Application.Dtos;
 
 namespace Application.ServiceInterfaces;

@@ -1,3 +1,7 @@
+/*
+ * Lists, adds and removes the contacts on an item; each call answers with a ServiceResult carrying
+ * the item's contact list or the errors to show.
+ */
 using Application.Contacts;
 using Application.Dtos;
 

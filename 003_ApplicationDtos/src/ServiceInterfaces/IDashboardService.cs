@@ -1,3 +1,8 @@
+/*
+ * Service interfaces for dashboards: reading a dashboard and one item's data, changing its flags
+ * and roles, creating and reading snapshots, and managing its recipients; and the task monitor's
+ * list of a user's reports.
+ */
 using Application.Dtos;
 
 namespace Application.ServiceInterfaces;

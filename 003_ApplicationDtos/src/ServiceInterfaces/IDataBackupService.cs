@@ -1,3 +1,7 @@
+/*
+ * Reads the backup status, writes a backup and restores from a chosen saved set; each change
+ * carries the acting user's name.
+ */
 using System.Threading;
 using System.Threading.Tasks;
 using Application.Dtos;

@@ -1,3 +1,6 @@
+/*
+ * Previews what clearing the data would remove, and clears it in the acting user's name.
+ */
 using System.Threading;
 using System.Threading.Tasks;
 using Application.Dtos;

@@ -1,3 +1,8 @@
+/*
+ * The service over the item batches that assign an application to assets: prepare and execute, the
+ * candidate applications of an asset, the collection classes and collections for an item type, and
+ * an application's details.
+ */
 using Application.Dtos;
 
 namespace Application.ServiceInterfaces;

@@ -1,3 +1,7 @@
+/*
+ * The service over item batches: reads the settable columns of a table, then prepares and executes
+ * a batch that sets one column over a list of items.
+ */
 using Application.Dtos;
 
 namespace Application.ServiceInterfaces;

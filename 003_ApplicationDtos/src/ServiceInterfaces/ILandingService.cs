@@ -1,3 +1,7 @@
+/*
+ * Serves the landing pages: the landing and insight data of assets, applications, application
+ * groups and users, and the collection options of an item.
+ */
 // Serves landing and insight data for assets, applications, application groups and users.
 using Application.Dtos;
 

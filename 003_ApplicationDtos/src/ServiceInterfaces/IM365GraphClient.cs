@@ -1,3 +1,9 @@
+/*
+ * Interfaces for the connectors' web calls: a client that reads and posts JSON with a bearer token
+ * against Microsoft Graph, Azure Resource Manager and ServiceNow; one endpoint's sync, which
+ * fetches its data and stages it under a run; and the service that gets client-credential access
+ * tokens, with the token record it returns.
+ */
 using System.Text.Json;
 using Application.Dtos;
 

@@ -1,3 +1,7 @@
+/*
+ * Test script templates: get, save, delete and duplicate a template, publish it, revert a published
+ * copy, delete a published copy (with a scriptOnly switch), and upload or delete an attachment.
+ */
 using Application.Dtos;
 
 namespace Application.ServiceInterfaces;

@@ -1,3 +1,7 @@
+/*
+ * Serves the tabs of a user profile: the user's system, managers, application ownership (by role),
+ * attributes, tracker entries and comments, and adding a comment.
+ */
 // Serves the tabs of a user profile: system, managers, app ownership, attributes, tracker and comments.
 using Application.Dtos;
 

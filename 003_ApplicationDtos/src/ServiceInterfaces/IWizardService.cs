@@ -1,3 +1,7 @@
+/*
+ * Setup wizards and global properties: starting a wizard (optionally reset), reading a step and
+ * advancing, and reading and saving global properties by collective or by name.
+ */
 using Application.Dtos;
 
 namespace Application.ServiceInterfaces;

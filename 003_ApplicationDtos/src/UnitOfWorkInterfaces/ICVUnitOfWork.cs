@@ -1,3 +1,9 @@
+/*
+ * The unit of work the dashboard service goes through, which holds the Brivelin dashboard
+ * repository, and that repository's interface: dashboards, the menu, the editor schema, save and
+ * delete, query previews and item data, class and collection options, and the draft, review,
+ * publish and version workflow.
+ */
 using Application.Dtos;
 
 namespace Application.UnitOfWorkInterfaces;

@@ -1,3 +1,8 @@
+/*
+ * Decides whether a caller is an end user, by comparing the role id read from the caller's claims
+ * with Roles.EndUser. Callers use it to limit end users to their own items and to the actions
+ * marked [EndUserAllowed].
+ */
 using System.Security.Claims;
 using API.Extensions;
 

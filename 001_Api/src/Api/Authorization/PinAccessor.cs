@@ -1,3 +1,7 @@
+/*
+ * Keeps the pin resolved for the current request in the request's Items under the key ResolvedPin.
+ * GeneratePinIfMissing stores it there; reading it gives 0 when no pin was stored.
+ */
 using Microsoft.AspNetCore.Http;
 
 namespace API.Authorization;

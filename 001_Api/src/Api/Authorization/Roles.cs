@@ -1,3 +1,6 @@
+/*
+ * Names the role ids that the roleId claim carries: 1 admin, 2 editor, 3 viewer and 4 end user.
+ */
 namespace API.Authorization;
 
 /// <summary>The role ids that the roleId claim carries.</summary>

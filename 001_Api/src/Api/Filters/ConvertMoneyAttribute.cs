@@ -1,3 +1,9 @@
+/*
+ * An action filter that, before the result is written, converts the money columns of a dashboard
+ * item-data answer to the display currency. Each value in those columns that is neither null nor
+ * text is multiplied by the current currency's rate and rounded to two places, and the answer is
+ * marked with the currency code. Any other result passes through unchanged.
+ */
 using Application.Dtos;
 using Application.ServiceInterfaces;
 using Microsoft.AspNetCore.Mvc;

@@ -1,3 +1,7 @@
+/*
+ * Declares the [EndUserAllowed] marker for the actions end users may call, and the global
+ * authorization filter that forbids (403) an end user's call to any action not carrying it.
+ */
 using API.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;

@@ -1,3 +1,8 @@
+/*
+ * An action filter for requests that arrive without an X-Pin header: it draws a random pin from 1
+ * to 999999, stores it through PinAccessor for the action, and returns it in the X-Pin response
+ * header so the client can send it again. Requests that carry the header are left as they are.
+ */
 using System.Security.Cryptography;
 using API.Authorization;
 using Microsoft.AspNetCore.Mvc.Filters;

@@ -3,8 +3,8 @@
  * the real services). Token endpoints issue client-credential tokens; every other path (under
  * graph/, arm/ or servicenow/{instance}/) needs one of them and answers the entry of that path in
  * the JSON data file (ConnectorStub:DataFile, read on each request): an object as it stands, a list
- * in pages (Graph and ARM by $skiptoken with a next link, ServiceNow by sysparm_offset/limit). A
- * path with no entry answers 404.
+ * in pages (Graph and ARM by $skiptoken with a next link, ServiceNow by sysparm_offset/limit, each
+ * row holding only the sysparm_fields asked for). A path with no entry answers 404.
  */
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
@@ -48,7 +48,11 @@ public static class ConnectorStub
         {
             var offset = int.TryParse(q["sysparm_offset"], out var o) ? o : 0;
             var limit = int.TryParse(q["sysparm_limit"], out var l) ? l : list.Count;
-            return Results.Text(new JsonObject { ["result"] = Slice(offset, limit) }.ToJsonString(), "application/json");
+            var rows = Slice(offset, limit);
+            var fields = q["sysparm_fields"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries);
+            foreach (var row in fields.Length == 0 ? [] : rows.OfType<JsonObject>())
+                foreach (var key in row.Select(p => p.Key).Except(fields).ToList()) row.Remove(key);
+            return Results.Text(new JsonObject { ["result"] = rows }.ToJsonString(), "application/json");
         }
         var size = cfg.GetValue("ConnectorStub:PageSize", 100);
         var from = int.TryParse(q["$skiptoken"], out var s) ? s : 0;

@@ -25,5 +25,5 @@ public sealed class ServiceNowAssetsSync(
     /// </summary>
     protected override string PathAndQuery =>
         "api/now/table/alm_hardware?sysparm_display_value=true" +
-        "&sysparm_fields=assigned_to.id,asset_tag,install_status,warranty_expiration,assigned_to.name,assigned_to.last_login_time,assigned_to.sys_id,model.name,model.manufacturer.name,serial_number,location.name,location.city,location.country,stockroom.name,model_category.name,department.name,company.name";
+        "&sysparm_fields=sys_id,asset_tag,install_status,warranty_expiration,assigned_to.name,assigned_to.last_login_time,assigned_to.sys_id,model.name,model.manufacturer.name,serial_number,location.name,location.city,location.country,stockroom.name,model_category.name,department.name,company.name";
 }

@@ -51,6 +51,7 @@ public sealed class ConnectorRunTests(ApiFactory api)
         await using var db = api.Db();
         Assert.Equal(20, await db.ExecuteScalarAsync<int>("SELECT count(*) FROM stg_graphjson WHERE runid = @RunId", new { outcome.RunId }));
         Assert.Equal(2, await db.ExecuteScalarAsync<int>("SELECT jsonb_array_length(jsonvalue::jsonb) FROM stg_graphjson WHERE endpoint = 'intuneDeviceDetail'"));
+        Assert.Equal(["a1", "a2"], await db.QueryAsync<string>("SELECT r ->> 'sys_id' FROM stg_graphjson, jsonb_array_elements(jsonvalue::jsonb) r WHERE endpoint = 'serviceNowAssets' AND runid = @RunId ORDER BY 1", new { outcome.RunId }));
         Assert.Equal(["ann@example.com ENTERPRISEPACK", "bob@example.com ENTERPRISEPACK", "bob@example.com VISIOCLIENT"],
             await db.QueryAsync<string>("SELECT userprincipalname || ' ' || productname FROM o365_licence ORDER BY 1"));
         using var scope = api.Scope();

@@ -175,13 +175,6 @@ public sealed class ConnectorCsvController : ControllerBase
                 filterNote = $" Only the users of the {request!.Domains!.Count} chosen domain(s) were loaded: {users.After:N0} of {users.Before:N0}.";
         }
 
-        // Starts tracking before the (long) build and dispatches it to the background, so the client
-        // does not hold a request open for the build.
-        var runId = _tracker.BeginStaging(clientRunId, "Microsoft 365");
-        // The first progress label depends on which path runs; the chain steps are registered
-        // below.
-        _tracker.ReportStagingProgress(runId, optionalOnly ? "Starting the Visio and Project load" : "Building the licence report from the staged CSVs");
-
         // The Connector pipe runs after the build; exactly one active pipe of that type is expected.
         PipeTriggerDto? pipe = null;
         IReadOnlyList<(char TargetType, int TargetId, int Position, string Label)> plan = Array.Empty<(char TargetType, int TargetId, int Position, string Label)>();
@@ -231,6 +224,15 @@ public sealed class ConnectorCsvController : ControllerBase
             try { sections = await _csv.GetProcessStepLabelsAsync(ct); }
             catch (Exception ex) { _log.LogWarning(ex, "M365 CSV report: could not read the report build's section labels; showing the build as one phase."); }
         }
+
+        // Starts tracking before the (long) build and dispatches it to the background, so the client
+        // does not hold a request open for the build. The lookups above come first, so one that fails
+        // or is cancelled leaves no run in staging.
+        var runId = _tracker.BeginStaging(clientRunId, "Microsoft 365");
+        // The first progress label depends on which path runs; the chain steps are registered
+        // below.
+        _tracker.ReportStagingProgress(runId, optionalOnly ? "Starting the Visio and Project load" : "Building the licence report from the staged CSVs");
+
         // Event steps are indexed after the build sections. For example, 4 sections and a 3-event
         // Connector plan put the Connector events at chain indices 4 to 6, and the first optional
         // plan starts at 7.

@@ -468,7 +468,7 @@ WHERE runid = @RunId AND endpoint = @Endpoint;",
 
         await using var conn = NewConn();
         await conn.OpenAsync(ct);
-        // PK is user only (design decision, Step 7: domains predominantly disjoint):
+        // PK is user only (design decision: domains predominantly disjoint):
         // a collision between two kept domains' rows is not expected; should one ever
         // appear the load fails on the duplicate key rather than silently merging.
         var hasUpn = await conn.ExecuteScalarAsync<bool>(new CommandDefinition(

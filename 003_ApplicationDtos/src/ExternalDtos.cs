@@ -15,7 +15,7 @@ namespace Application.Dtos;
 
 // ─── Delegated Graph auth (shared by SharePoint + Mail) ───────────────────────
 // Interactive authorization-code + PKCE + loopback flow. Delegated auth IS
-// supported by the connector service (see IMPLEMENTATION.md ~L828); the connector
+// supported by the connector service; the connector
 // cannot open a browser, so the frontend performs the interactive sign-in and
 // hands results back here.
 
@@ -119,7 +119,7 @@ public sealed class O365SkuLookupDto
     public string SkuPartNumber { get; set; }        // e.g. "EXCHANGEENTERPRISE"
 }
 
-// ─── M365 CSV export import (issue #12) ─────────────────
+// ─── M365 CSV export import ─────────────────
 // Manual export-upload path, permanent twin of the connector ingest in
 // PipelineService. Mirrors SharePointCsvEndpointDto's shape + fixed slot keys.
 public sealed class M365CsvEndpointDto                 // POCO list-item shape (parity)
@@ -192,7 +192,7 @@ public sealed class M365CsvProcessResultDto
     public int SectionsProcessed { get; set; }
 }
 
-// issue #58 — domain filtering (POST /import/m365-csv/domains)
+// Domain filtering (POST /import/m365-csv/domains)
 public sealed class M365CsvDomainsDto
 {
     public bool UsersStaged { get; set; }

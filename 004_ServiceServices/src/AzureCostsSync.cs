@@ -57,8 +57,8 @@ public sealed class AzureCostsSync : AzureArmPerSubscriptionSync
                 var o = new JsonObject
                 {
                     ["cost"] = vals.Count > 0 ? JsonNode.Parse(vals[0].GetRawText()) : null,
-                    ["resourceId"] = vals.Count > 1 ? (JsonNode)vals[1].GetString() : null,
-                    ["resourceType"] = vals.Count > 2 ? (JsonNode)vals[2].GetString() : null,
+                    ["resourceId"] = vals.Count > 1 ? vals[1].GetString() : null,
+                    ["resourceType"] = vals.Count > 2 ? vals[2].GetString() : null,
                 };
                 list.Add(o);
             }

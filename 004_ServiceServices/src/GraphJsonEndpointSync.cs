@@ -60,7 +60,7 @@ public sealed class IntuneDeviceDetailSync : IGraphEndpointSync
     private readonly IM365TokenService _tokens;
     private readonly ILogger<IntuneDeviceDetailSync> _log;
 
-    public IntuneDeviceDetailSync(IM365GraphClient graph, IM365StagingRepository repo, IM365TokenService tokens, Microsoft.Extensions.Logging.ILogger<IntuneDeviceDetailSync> log)
+    public IntuneDeviceDetailSync(IM365GraphClient graph, IM365StagingRepository repo, IM365TokenService tokens, ILogger<IntuneDeviceDetailSync> log)
     {
         _graph = graph;
         _repo = repo;

@@ -149,7 +149,7 @@ public static class ConnectorRunMessage
         int? Rows(string endpoint) => outcome.Endpoints
             .FirstOrDefault(e => e.Success && e.Endpoint.Equals(endpoint, StringComparison.OrdinalIgnoreCase))?.Rows;
 
-        var parts = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
 
         // Devices are counted only when a device-detail entry exists at all, whether it succeeded
         // or not; detail rows are preferred, and if detail failed while the managed list returned

@@ -53,7 +53,7 @@ public static class ConnectorRunMessage
 
         // The pointer starts with a space because it is appended straight after a sentence;
         // single-user runs get an empty string instead.
-        var notConnected = isSingleUser
+        var statusPagePointer = isSingleUser
             ? ""
             : " Details are on System > Automation > Connector Status.";
 
@@ -101,14 +101,14 @@ public static class ConnectorRunMessage
         {
             // For Intune, zero sections loaded is treated the same as no pipeline status at all,
             // even if a status was recorded.
-            summary = "Nothing was loaded, so your figures have not changed." + notConnected;
+            summary = "Nothing was loaded, so your figures have not changed." + statusPagePointer;
             problems.Add(summary);
         }
         else if (outcome.PipeStatus != "completed")
         {
             // Any status other than exactly "completed" (case-sensitive) lands here; loaded is
             // true because part of the run did get through.
-            summary = "Some of the processing that follows did not finish, so some figures may not have changed." + notConnected;
+            summary = "Some of the processing that follows did not finish, so some figures may not have changed." + statusPagePointer;
             problems.Add(summary);
             loaded = true;
         }
